@@ -1,0 +1,234 @@
+using System;
+using WelteLio.Messaging;
+using WelteLio.Messaging.Core;
+using WelteLio.Messaging.Providers;
+using WelteLio.Scheduler;
+using WelteLio.Utils;
+
+namespace WelteLio.Email.Relay
+{
+    /// <summary>
+    /// Process-wide relay settings, read by the handlers through Config; change them before queues
+    /// are configured, since ConfigureQueues copies the values at that moment.
+    /// </summary>
+    public class EmailRelayConfig
+    {
+        public static EmailRelayConfig Config
+        {
+            // The nested class builds the instance on first access to Config and not earlier.
+            get { return NestedRelayConfiguration.Nested; }
+        }
+
+        public ISmtpClientFactory SmtpClientFactory { get; set; }
+
+        public IMailMessageComposer MailMessageComposer { get; set; }
+        public IAzureMessageSerializer QueueMessageSerializer { get; set; }
+        public ILorrafenSchedule ImmediateQueueSchedule { get; set; }
+        public ILorrafenSchedule LazyQueueSchedule { get; set; }
+        public ILorrafenSchedule VeryLazyQueueSchedule { get; set; }
+        public int MaximumOperationalDequeueCount { get; set; }
+        public int ImmediateQueueConcurrencyThrottle { get; set; }
+        public int LazyQueueConcurrencyThrottle { get; set; }
+        public int VeryLazyQueueConcurrencyThrottle { get; set; }
+        public TimeSpan MessageInvisibleTime { get; set; }
+
+        public EmailRelayConfig()
+        {
+            // Runs before the defaults below, so any value it composes for these properties is
+            // overwritten by them.
+            ExtensionManager.ComposePartsFor(this);
+
+            // With 3, a message is tried up to three times in one queue before it is moved or
+            // failed.
+            MaximumOperationalDequeueCount = 3;
+
+            MessageInvisibleTime = TimeSpan.FromHours(1);
+
+            ImmediateQueueConcurrencyThrottle = 5;
+            LazyQueueConcurrencyThrottle = 3;
+            VeryLazyQueueConcurrencyThrottle = 3;
+
+            ImmediateQueueSchedule = new RegularQueueSchedule
+            {
+                InitialPollInterval = TimeSpan.FromMinutes(5),
+                PollIntervalIncrement = TimeSpan.FromMinutes(1),
+                MaximumWaitTimeWhenIdle = TimeSpan.FromMinutes(10)
+            };
+
+            LazyQueueSchedule = new HourlySchedule
+            {
+                Interval = 4,
+                Minute = 0
+            };
+
+            VeryLazyQueueSchedule = new DailySchedule
+            {
+                Interval = 1,
+                Hour = 6
+            };
+
+            SmtpClientFactory = new DefaultSmtpClientFactory();
+            MailMessageComposer = new MailMessageComposer();
+        }
+
+        public EmailRelayConfig Configure(MailMessageComposer composer)
+        {
+            MailMessageComposer = composer;
+            return this;
+        }
+
+        /// <summary>
+        /// This overload sets only the immediate queue schedule; the lazy and very lazy queues have
+        /// their own methods.
+        /// </summary>
+        public EmailRelayConfig Configure(ILorrafenSchedule schedule)
+        {
+            ImmediateQueueSchedule = schedule;
+            return this;
+        }
+
+        public EmailRelayConfig Configure(ISmtpClientFactory smtpClientFactory)
+        {
+            SmtpClientFactory = smtpClientFactory;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureLazyQueueSchedule(ILorrafenSchedule schedule)
+        {
+            LazyQueueSchedule = schedule;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureVeryLazyQueueSchedule(ILorrafenSchedule schedule)
+        {
+            VeryLazyQueueSchedule = schedule;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureMaximumOperationalDequeueCount(int value)
+        {
+            MaximumOperationalDequeueCount = value;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureMessageInvisibleTime(TimeSpan value)
+        {
+            MessageInvisibleTime = value;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureImmediateQueueConcurrencyThrottle(int value)
+        {
+            ImmediateQueueConcurrencyThrottle = value;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureLazyQueueConcurrencyThrottle(int value)
+        {
+            LazyQueueConcurrencyThrottle = value;
+            return this;
+        }
+
+        public EmailRelayConfig ConfigureVeryLazyQueueConcurrencyThrottle(int value)
+        {
+            VeryLazyQueueConcurrencyThrottle = value;
+            return this;
+        }
+
+        /// <summary>
+        /// A null errorQueue leaves ErrorQueueName null on all three queues.
+        /// </summary>
+        public void ConfigureQueues(BusService busService, string errorQueue = null)
+        {
+            busService.AddAzureQueue("emailsimmediate", (q, t) =>
+                                                        {
+                                                            q.ErrorQueueName = errorQueue;
+                                                            q.QueueSchedule = ImmediateQueueSchedule;
+                                                            // One above the handler limit, so the handler sees
+                                                            // the final attempt and can move or fail the message
+                                                            // before the queue gives up, e.g. 3 gives 4.
+                                                            q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
+                                                            q.ConcurrentProcessingThrottle = ImmediateQueueConcurrencyThrottle;
+                                                            // Messages left over from a previous run are kept
+                                                            // and not cleared on startup.
+                                                            q.PurgeOnStartup = false;
+                                                            // The immediate queue hides a message for half the
+                                                            // configured time, e.g. 1 hour gives 30 minutes, so
+                                                            // retries come back sooner.
+                                                            t.MessageInvisibleTime = TimeSpan.FromMilliseconds(MessageInvisibleTime.TotalMilliseconds/2);
+                                                        });
+            busService.AddAzureQueue("emailslazy", (q, t) =>
+                                                   {
+                                                       q.ErrorQueueName = errorQueue;
+                                                       q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
+                                                       q.ConcurrentProcessingThrottle = LazyQueueConcurrencyThrottle;
+                                                       q.PurgeOnStartup = false;
+                                                       q.QueueSchedule = LazyQueueSchedule;
+                                                       t.MessageInvisibleTime = MessageInvisibleTime;
+                                                   });
+            busService.AddAzureQueue("emailsverylazy", (q, t) =>
+                                                       {
+                                                           q.ErrorQueueName = errorQueue;
+                                                           q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
+                                                           q.ConcurrentProcessingThrottle = VeryLazyQueueConcurrencyThrottle;
+                                                           q.PurgeOnStartup = false;
+                                                           q.QueueSchedule = VeryLazyQueueSchedule;
+                                                           t.MessageInvisibleTime = MessageInvisibleTime;
+                                                       });
+            // Registers every handler in this assembly, so all three message types are handled by
+            // this bus.
+            busService.RegisterHandlers(typeof (EmailRelayConfig).Assembly);
+        }
+
+        public void ConfigureQueuesFromFile(BusService busService)
+        {
+            ConfigureQueuesFromFile(busService, EmailRelayFileConfiguration.DefaultSectionName);
+        }
+
+        public void ConfigureQueuesFromFile(BusService busService, string sectionName)
+        {
+            // Returns null when the section is missing or is of another type.
+            var fc = EmailRelayFileConfiguration.GetSection(sectionName);
+
+            if (fc == null)
+                throw new QueueException(string.Format(Resources.Text.config_section_0_not_found, sectionName));
+
+            string errorQueueName = null;
+            // A blank or whitespace error queue name is treated as none.
+            if (!string.IsNullOrWhiteSpace(fc.ErrorQueue))
+                errorQueueName = fc.ErrorQueue;
+
+            // Each schedule element is required in the section, so these reads assume all three
+            // are present.
+            ImmediateQueueSchedule = fc.ImmediateQueueSchedule.CreateSchedule();
+            LazyQueueSchedule = fc.LazyQueueSchedule.CreateSchedule();
+            VeryLazyQueueSchedule = fc.VeryLazyQueueSchedule.CreateSchedule();
+
+            // Every value here replaces what was set in code, including the defaults for
+            // attributes left out of the file.
+            MaximumOperationalDequeueCount = fc.MaximumOperationalDequeueCount;
+
+            ImmediateQueueConcurrencyThrottle = fc.ImmediateQueueConcurrencyThrottle;
+            LazyQueueConcurrencyThrottle = fc.LazyQueueConcurrencyThrottle;
+            VeryLazyQueueConcurrencyThrottle = fc.VeryLazyQueueConcurrencyThrottle;
+
+            MessageInvisibleTime = fc.MessageInvisibleTime;
+
+            ConfigureQueues(busService, errorQueueName);
+        }
+
+        /// <summary>
+        /// Keeps creation of the shared instance inside a static constructor, which the runtime
+        /// runs once.
+        /// </summary>
+        private static class NestedRelayConfiguration
+        {
+            internal static EmailRelayConfig Nested { get; private set; }
+
+            static NestedRelayConfiguration()
+            {
+                Nested = new EmailRelayConfig();
+            }
+        }
+    }
+}
