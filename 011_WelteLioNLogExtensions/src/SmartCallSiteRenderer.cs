@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Text;
 using NLog;
+using NLog.Config;
+using NLog.Internal;
 using NLog.LayoutRenderers;
 
 namespace WelteLio.NLog.Extensions
@@ -11,25 +13,20 @@ namespace WelteLio.NLog.Extensions
     /// Registers the renderer so layouts can use ${smartcallsite}; it reads the call site from each
     /// log event.
     /// </summary>
-    [LayoutRenderer(LayoutRendererFormatString, UsingLogEventInfo = true)]
-    public class SmartCallSiteRenderer : LayoutRenderer
+    [LayoutRenderer(LayoutRendererFormatString)]
+    public class SmartCallSiteRenderer : LayoutRenderer, IUsesStackTrace
     {
         public const string LayoutRendererFormatString = "smartcallsite";
         public const string OriginalUserStackFrameKey = "$originalUserStackFrame";
 
         private static readonly Assembly NLogAssembly = typeof(Logger).Assembly;
 
-        protected override int GetEstimatedBufferSize(LogEventInfo logEvent)
-        {
-            return 200;
-        }
-
         private static StackFrame GetUserStackFrame(LogEventInfo logEvent)
         {
-            var contextDictionary = logEvent.Context;
+            var contextDictionary = logEvent.Properties;
             // A frame stored under this key overrides every other source, so wrappers can pass on
             // the caller they captured.
-            if (contextDictionary.Contains(OriginalUserStackFrameKey))
+            if (contextDictionary.ContainsKey(OriginalUserStackFrameKey))
                 return (StackFrame) contextDictionary[OriginalUserStackFrameKey]; // This can reference a previous user frame.
 
             // Zero means no user frame was recorded for this event, so the stack is walked here.
@@ -57,10 +54,10 @@ namespace WelteLio.NLog.Extensions
             return logEvent.UserStackFrame; // Return what has been there - who cares if it is 0
         }
 
-        protected override int NeedsStackTrace()
+        public StackTraceUsage StackTraceUsage
         {
             // Need this to ensure stack trace testType is valid.
-            return 2;
+            get { return StackTraceUsage.WithoutSource; }
         }
 
         protected override void Append(StringBuilder builder, LogEventInfo logEvent)
@@ -68,15 +65,8 @@ namespace WelteLio.NLog.Extensions
             var frame = GetUserStackFrame(logEvent);
 
             var sb = builder;
-            // With padding set, the name is built in a scratch builder so padding applies to the
-            // whole name at once.
-            if (Padding != 0) // Are we padding?
-                sb = new StringBuilder(); // Construct a new temp if needed.
-                 
             var method = frame.GetMethod();
             sb.Append(method.DeclaringType.FullName).Append(".").Append(method.Name);
-            if (Padding != 0)
-                builder.Append(ApplyPadding(sb.ToString()));
         }
     }
 }

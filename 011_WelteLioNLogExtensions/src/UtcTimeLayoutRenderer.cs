@@ -4,15 +4,10 @@ using NLog.LayoutRenderers;
 
 namespace WelteLio.NLog.Extensions
 {
-    [LayoutRenderer(UtcTimeLayoutRendererFormatString, UsingLogEventInfo = true)]
+    [LayoutRenderer(UtcTimeLayoutRendererFormatString)]
     public class UtcTimeLayoutRenderer : LayoutRenderer
     {
         public const string UtcTimeLayoutRendererFormatString = "utctime";
-
-        protected override int GetEstimatedBufferSize(LogEventInfo logEvent)
-        {
-            return 25;
-        }
 
         /// <summary>
         /// Expects 0 to 99; larger values yield non-digit characters.
@@ -36,10 +31,8 @@ namespace WelteLio.NLog.Extensions
 
         protected override void Append(StringBuilder builder, LogEventInfo logEvent)
         {
-            // The timestamp is converted to UTC, so both branches print the same instant.
             var time = logEvent.TimeStamp.ToUniversalTime();
 
-            if (!NeedPadding())
             {
                 builder.Append(time.Year);
                 builder.Append('-');
@@ -58,8 +51,6 @@ namespace WelteLio.NLog.Extensions
                 Append4DigitsZeroPadded(builder, (int) ((time.Ticks%10000000)/1000));
                 builder.Append('Z');
             }
-            else
-                builder.Append(ApplyPadding(time.ToString("yyyy-MM-dd HH:mm:ss.ffffK", CultureInfo)));
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.ModelConfiguration.Conventions;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using JalneBex.Storage.Partitioning;
 using JalneBex.Storage.Repository;
 

@@ -79,7 +79,8 @@ namespace JalneBex.Storage.DataServicesUtils
             /// <summary>
             /// Discover inverse mapping by type
             /// </summary>
-            Discover
+            Discover,
+            Default = Discover
         }
 
         /// <summary>

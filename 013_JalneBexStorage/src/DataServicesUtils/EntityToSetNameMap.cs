@@ -76,7 +76,7 @@ namespace JalneBex.Storage.DataServicesUtils
 
             // Checked after the LINQ to SQL attribute, so when both are present this name
             // overwrites the first one unless it is null.
-            var entityAttribute = GetTableAttribute<System.ComponentModel.DataAnnotations.TableAttribute>(entityType);
+            var entityAttribute = GetTableAttribute<System.ComponentModel.DataAnnotations.Schema.TableAttribute>(entityType);
             if (entityAttribute != null)
             {
                 attributeName = entityAttribute.Name;

@@ -18,7 +18,7 @@ namespace JalneBex.Storage.StorageConfiguration
     /// <lorrafenStorageConfiguration partitionMapConnection="${PartitionMapConnection}">
     ///   <entitySetNameMap>
     ///     <!-- when EntityTypeName appears, use EntityTable as a table name -->
-    ///     <add entityTypeName="JalneBex.Storage.Sample.Monitoring.CrossPartition.EntityTypeName,JalneBex.Storage.Sample.Monitoring.CrossPartition" entitySetName="EntityTable" />
+    ///     <add entityType="JalneBex.Storage.Sample.Monitoring.CrossPartition.EntityTypeName,JalneBex.Storage.Sample.Monitoring.CrossPartition" entitySetName="EntityTable" />
     ///     <!-- when ... -->
     ///   </entitySetNameMap>
     /// </lorrafenStorageConfiguration>
