@@ -48,6 +48,9 @@ namespace BackEnd.Tests
         [Fact]
         public void TextParsersRoundTripAndIgnoreForeignText()
         {
+            // Mono's HttpUtility otherwise looks its encoder up in a web configuration, which
+            // replaces the application's configuration for the rest of the process.
+            System.Web.Util.HttpEncoder.Current = System.Web.Util.HttpEncoder.Default;
             var texts = new TextDictionary { { "greeting", "Hello <world> & \"you\"" }, { "empty", "" } };
             foreach (var parser in new IParser[] { new DefaultJsonParser(), new DefaultXmlParser() })
             {
