@@ -1,10 +1,17 @@
 #!/usr/bin/env bash
-# Builds every part and runs all tests under Mono.
-# Installs Mono and the SMTP server from Debian when they are missing.
+# Builds every part and runs all tests under Mono, with the storage service stand-in running on
+# loopback over a fresh data folder. Installs Mono and the SMTP server from Debian when missing.
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete python3-aiosmtpd >/dev/null
 fi
-dotnet test BackEnd.sln
+dotnet build BackEnd.sln
+export BACKEND_STORAGE_DATA="$(mktemp -d)"
+mono stubs/StorageService/bin/Debug/net48/StorageService.exe &
+service=$!
+trap 'kill $service 2>/dev/null; rm -rf "$BACKEND_STORAGE_DATA"' EXIT
+sleep 2
+kill -0 $service  # the service must be listening (its ports free)
+dotnet test BackEnd.sln --no-build

@@ -4,7 +4,7 @@ using NLog;
 
 namespace WelteLio.Utils
 {
-    public class ExtensionManager
+    public static class ExtensionManager
     {
         static readonly Logger Log;
         static readonly CompositionContainer CompositionContainer;
@@ -29,7 +29,7 @@ namespace WelteLio.Utils
             CompositionContainer = new CompositionContainer(aggregateCatalog);
         }
 
-        public static void ComposePartsFor(object o)
+        public static void ComposePartsFor(this object o)
         {
             try
             {

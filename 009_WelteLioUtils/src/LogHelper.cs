@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
@@ -50,7 +51,7 @@ namespace WelteLio.Utils
             return LogManager.GetLogger(new StackFrame(1).GetMethod().DeclaringType.Assembly.GetName().Name);
         }
 
-        public static string ToVerboseString(object instance)
+        public static string ToVerboseString(this object instance)
         {
             if(instance == null)
                 return "<null>";
@@ -87,6 +88,19 @@ namespace WelteLio.Utils
             }
 
             return builder.ToString();
+        }
+   
+        /// <summary>
+        /// Logs the exception, then each inner exception of an AggregateException.
+        /// </summary>
+        public static void LogExceptionDetails(Logger log, Exception exception)
+        {
+            log.ErrorException(exception.Message, exception);
+
+            var aggregate = exception as AggregateException;
+            if (aggregate != null)
+                foreach (var inner in aggregate.Flatten().InnerExceptions)
+                    log.ErrorException(inner.Message, inner);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using WelteLio.Storage.Resources;
-using WelteLio.Utils.Retry;
 using Microsoft.WindowsAzure.StorageClient;
 
 namespace WelteLio.Storage

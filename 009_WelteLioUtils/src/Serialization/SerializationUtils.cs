@@ -36,7 +36,7 @@ namespace WelteLio.Utils.Serialization
             {
                 var wrapper = new Wrapper();
                 // Falls back to JSON serialization when no provider was composed.
-                NestedProvider = wrapper.WrappedProvider ?? new DefaultJsonSerializer();
+                NestedProvider = wrapper.WrappedProvider ?? new JsonSerialization.DefaultJsonSerializer();
             }
         }
 
