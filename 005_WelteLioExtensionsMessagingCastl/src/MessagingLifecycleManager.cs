@@ -9,14 +9,14 @@ namespace WelteLio.Extensions.Messaging.CastleWindsor
     /// </summary>
     public class MessagingLifecycleManager: AbstractLifestyleManager
     {
-        public override object Resolve(CreationContext context)
+        public override object Resolve(CreationContext context, Castle.MicroKernel.IReleasePolicy releasePolicy)
         {
             // A null lookup means nothing is cached on this thread yet, so a new instance is
             // built.
             var instance = MessagingLifecycleResolvedObjectsStore.TryGet(this);
             if (instance == null)
             {
-                instance = base.Resolve(context);
+                instance = base.Resolve(context, releasePolicy);
                 MessagingLifecycleResolvedObjectsStore.Add(this, instance);
 
                 // Registration happens only on first creation, so each instance is evicted once.

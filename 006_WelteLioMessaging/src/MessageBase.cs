@@ -4,7 +4,7 @@ using WelteLio.Utils;
 namespace WelteLio.Messaging
 {
     [Serializable]
-    public abstract class MessageBase : IExtendedMessage
+    public abstract class MessageBase : IExtendedMessage, ICleanAfterExceptionMessage
     {
         public Guid MessageId { get; set; }
 

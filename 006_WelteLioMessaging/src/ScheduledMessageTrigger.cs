@@ -11,5 +11,9 @@ namespace WelteLio.Messaging
     /// parameterless constructor.
     /// </summary>
     static Action TriggerBusAction = () => new BusClient().Send(new IMessage[] { new T() }); 
+
+    public ScheduledMessageTrigger(string name) : base(name, TriggerBusAction)
+    {
+    }
   }
 }

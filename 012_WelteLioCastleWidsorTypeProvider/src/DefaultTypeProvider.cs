@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using Castle.Core.Resource;
+using Castle.MicroKernel;
 using Castle.Windsor;
 using Castle.Windsor.Configuration.Interpreters;
 using WelteLio.Utils;
@@ -41,27 +42,35 @@ namespace WelteLio.CastleWidsorTypeProvider
         public IWindsorContainer Container { get; private set; }
 
         public object Resolve(Type service) { return Container.Resolve(service); }
-        public object Resolve(Type service, IDictionary args) { return Container.Resolve(service, args); }
-        public object Resolve(Type service, object argsAsAnonymousType) { return Container.Resolve(service, argsAsAnonymousType); }
+        public object Resolve(Type service, IDictionary args) { return Container.Resolve(service, ToArguments(args)); }
+        public object Resolve(Type service, object argsAsAnonymousType) { return Container.Resolve(service, Arguments.FromProperties(argsAsAnonymousType)); }
         public T Resolve<T>() where T : class { return Container.Resolve<T>(); }
-        public T Resolve<T>(IDictionary args) where T : class { return Container.Resolve<T>(args); }
-        public T Resolve<T>(object argsAsAnonymousType) where T : class { return Container.Resolve<T>(argsAsAnonymousType); }
+        public T Resolve<T>(IDictionary args) where T : class { return Container.Resolve<T>(ToArguments(args)); }
+        public T Resolve<T>(object argsAsAnonymousType) where T : class { return Container.Resolve<T>(Arguments.FromProperties(argsAsAnonymousType)); }
         public T Resolve<T>(string key) where T : class { return Container.Resolve<T>(key); }
-        public T Resolve<T>(string key, IDictionary args) where T : class { return Container.Resolve<T>(key, args); }
-        public T Resolve<T>(string key, object argsAsAnonymousType) where T : class { return Container.Resolve<T>(key, argsAsAnonymousType); }
+        public T Resolve<T>(string key, IDictionary args) where T : class { return Container.Resolve<T>(key, ToArguments(args)); }
+        public T Resolve<T>(string key, object argsAsAnonymousType) where T : class { return Container.Resolve<T>(key, Arguments.FromProperties(argsAsAnonymousType)); }
 
         /// <summary>
         /// The wrapper carries this provider so the instance can later be released through the same
         /// container that created it.
         /// </summary>
         public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>() where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(), Container = this }; }
-        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(IDictionary args) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(args), Container = this }; }
-        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(object argsAsAnonymousType) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(argsAsAnonymousType), Container = this }; }
+        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(IDictionary args) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(ToArguments(args)), Container = this }; }
+        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(object argsAsAnonymousType) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(Arguments.FromProperties(argsAsAnonymousType)), Container = this }; }
         public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(string key) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(key), Container = this }; }
-        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(string key, IDictionary args) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(key, args), Container = this }; }
-        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(string key, object argsAsAnonymousType) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(key, argsAsAnonymousType), Container = this }; }
+        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(string key, IDictionary args) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(key, ToArguments(args)), Container = this }; }
+        public TransientObjectWrapper<T> ResolveAsTransientWrapper<T>(string key, object argsAsAnonymousType) where T : class { return new TransientObjectWrapper<T> { Instance = Container.Resolve<T>(key, Arguments.FromProperties(argsAsAnonymousType)), Container = this }; }
 
         public void Release(object instance) { Container.Release(instance); }
+
+        private static Arguments ToArguments(IDictionary args)
+        {
+            var arguments = new Arguments();
+            foreach (DictionaryEntry entry in args)
+                arguments.Add(entry.Key, entry.Value);
+            return arguments;
+        }
 
         /// <summary>
         /// Registers an existing object, so every resolve of the service returns that same

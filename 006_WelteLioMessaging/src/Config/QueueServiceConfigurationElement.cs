@@ -107,9 +107,9 @@ namespace WelteLio.Messaging.Config
         private IQueueTransport CreateQueueTransport()
         {
             var azureQueueTransport = AzureQueueTransport;
-            // ConfigurationElement returns an empty element even when it is not in the file. A
-            // null Source means it was not declared.
-            if (azureQueueTransport == null || azureQueueTransport.ElementInformation.Source == null)
+            // ConfigurationElement returns an empty element even when it is not in the file;
+            // IsPresent tells whether it was declared.
+            if (azureQueueTransport == null || !azureQueueTransport.ElementInformation.IsPresent)
                 throw new QueueException(string.Format(Text.queue_transport_not_defined_for_0, QueueName));
 
             return azureQueueTransport.CreateTransport();
@@ -122,10 +122,10 @@ namespace WelteLio.Messaging.Config
         private ILorrafenSchedule CreateSchedule()
         {
             ILorrafenScheduleConfiguration sheduleConfiguration = null;
-            if (RegularQueueSchedule != null && RegularQueueSchedule.ElementInformation.Source != null)
+            if (RegularQueueSchedule != null && RegularQueueSchedule.ElementInformation.IsPresent)
                 sheduleConfiguration = RegularQueueSchedule;
 
-            if (HourlyQueueSchedule != null && HourlyQueueSchedule.ElementInformation.Source != null)
+            if (HourlyQueueSchedule != null && HourlyQueueSchedule.ElementInformation.IsPresent)
             {
                 if (sheduleConfiguration != null)
                     throw new QueueException(string.Format(Text.more_than_one_shcedule_defined_for_0, QueueName));
@@ -133,7 +133,7 @@ namespace WelteLio.Messaging.Config
                 sheduleConfiguration = HourlyQueueSchedule;
             }
 
-            if (DailyQueueSchedule != null && DailyQueueSchedule.ElementInformation.Source != null)
+            if (DailyQueueSchedule != null && DailyQueueSchedule.ElementInformation.IsPresent)
             {
                 if (sheduleConfiguration != null)
                     throw new QueueException(string.Format(Text.more_than_one_shcedule_defined_for_0, QueueName));

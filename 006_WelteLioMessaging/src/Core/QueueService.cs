@@ -175,6 +175,8 @@ namespace WelteLio.Messaging.Core
         protected virtual void StartingQueueProcessing()
         {
             Transport.EnsureQueueExist(QueueName, PurgeOnStartup);
+            if (ErrorQueueName != null)
+                Transport.EnsureQueueExist(ErrorQueueName, false);
             QueueSchedule.OnStarting(QueueName);
         }
 

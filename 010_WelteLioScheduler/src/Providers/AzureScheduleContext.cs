@@ -1,4 +1,5 @@
 using System;
+using System.Data.Services.Client;
 using System.Linq;
 using WelteLio.Scheduler.Resources;
 using JalneBex.Storage.DataServicesUtils;
