@@ -80,7 +80,7 @@ namespace WelteLio.Scheduler
 
                     if (LeaseProvider.TryLeasing(Name, tenant, now, next))
                     {
-                        Log.Info(Text.about_call_scheduled_task, Name, tenant);
+                        Log.Info(Text.about_call_scheduled_task, tenant, Name);
 
                         // Do runs only when this instance won the lease for the period.
                         TryCallDo();

@@ -21,11 +21,6 @@ namespace Microsoft.WindowsAzure.StorageClient
             return new CloudBlobClient(account.BlobEndpoint.ToString(), account.Credentials);
         }
 
-        public static CloudQueueClient CreateCloudQueueClient(this CloudStorageAccount account)
-        {
-            return new CloudQueueClient(account.QueueEndpoint.ToString(), account.Credentials);
-        }
-
         public static CloudTableClient CreateCloudTableClient(this CloudStorageAccount account)
         {
             return new CloudTableClient(account.TableEndpoint.ToString(), account.Credentials);

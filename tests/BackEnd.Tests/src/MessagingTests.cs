@@ -73,13 +73,9 @@ namespace BackEnd.Tests
         }
     }
 
-    public class MessagingTests : IClassFixture<BusFixture>
+    public static class Wait
     {
-        public static readonly ConcurrentQueue<string> Seen = new ConcurrentQueue<string>();
-        public static readonly ConcurrentQueue<string> Handled = new ConcurrentQueue<string>();
-        public static readonly ConcurrentQueue<string> Cleaned = new ConcurrentQueue<string>();
-
-        public static void WaitFor(Func<bool> condition)
+        public static void For(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
@@ -89,9 +85,27 @@ namespace BackEnd.Tests
             }
         }
 
+        public static CloudQueue Queue(string name)
+        {
+            var account = AzureStorageAccountFactory.Create();
+            return new CloudQueueClient(account.QueueEndpoint.ToString(), account.Credentials).GetQueueReference(name);
+        }
+    }
+
+    public class MessagingTests : IClassFixture<BusFixture>
+    {
+        public static readonly ConcurrentQueue<string> Seen = new ConcurrentQueue<string>();
+        public static readonly ConcurrentQueue<string> Handled = new ConcurrentQueue<string>();
+        public static readonly ConcurrentQueue<string> Cleaned = new ConcurrentQueue<string>();
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            Wait.For(condition);
+        }
+
         private static CloudQueue Queue(string name)
         {
-            return AzureStorageAccountFactory.Create().CreateCloudQueueClient().GetQueueReference(name);
+            return Wait.Queue(name);
         }
 
         private static bool IsEmpty(string queue)
