@@ -5,9 +5,9 @@ namespace WelteLio.Messaging.Publishing
   public class Publisher
   {
     /// <summary>
-    /// Always returns an empty list, so Publish currently sends nothing.
+    /// The endpoints subscribed through the SubscriptionService of this process.
     /// </summary>
     public IEnumerable<string> GetSubscribers(string publisherEndpoint)
-    { return new List<string>(); }
+    { return Subscriptions.Current.GetEndpoints(publisherEndpoint); }
   }
 }

@@ -162,3 +162,38 @@ namespace BackEnd.Tests
         }
     }
 }
+
+namespace BackEnd.Tests
+{
+    [QueueName("testnews")]
+    public class NewsMessage : MessageBase
+    {
+        public string Text { get; set; }
+    }
+
+    public class PublishingTests
+    {
+        [Fact]
+        public void PublishSendsOneCopyToEachSubscribedEndpoint()
+        {
+            var subscriptions = new WelteLio.Messaging.Publishing.SubscriptionService();
+            foreach (var name in new[] { "testnewsa", "testnewsb", "testnewsc" })
+            {
+                Wait.Queue(name).CreateIfNotExist();
+                Wait.Queue(name).Clear();
+                subscriptions.Subscribe(typeof(NewsMessage).AssemblyQualifiedName, name);
+            }
+            subscriptions.Unsubscribe(typeof(NewsMessage).AssemblyQualifiedName, "testnewsc");
+
+            new BusClient().Publish(new NewsMessage { Text = "extra" });
+
+            foreach (var name in new[] { "testnewsa", "testnewsb" })
+            {
+                var copy = Wait.Queue(name).GetMessage(TimeSpan.FromMinutes(1));
+                Assert.Contains("extra", System.Text.Encoding.UTF8.GetString(copy.AsBytes));
+                Assert.Null(Wait.Queue(name).GetMessage(TimeSpan.FromMinutes(1)));
+            }
+            Assert.Null(Wait.Queue("testnewsc").GetMessage(TimeSpan.FromMinutes(1)));
+        }
+    }
+}
