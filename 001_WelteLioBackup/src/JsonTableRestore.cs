@@ -27,7 +27,7 @@ namespace WelteLio.Backup
             {
                 // The whole block is decompressed into one string before parsing, so memory use
                 // grows with the block size.
-                batches = Serialization.DefaultJsonSerializer.Deserialize<List<List<TEntity>>>(StreamUtils.StreamToString(decompress));
+                batches = WelteLio.Utils.JsonSerialization.DefaultJsonSerializer.DeserializeFromString<List<List<TEntity>>>(StreamUtils.StreamToString(decompress));
             }
 
             foreach (var entities in batches)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using WelteLio.Backup.Interfaces;
 using WelteLio.Storage;
 
@@ -28,6 +29,14 @@ namespace WelteLio.Backup
         public virtual string GetTablePrefix(string tableName)
         {
             return BackupCategory + "/" + tableName.ToLower() + "/";
+        }
+
+        /// <summary>
+        /// The "container/blob" names of the table's backup blobs in the backup account.
+        /// </summary>
+        public virtual IEnumerable<string> GetTableBlobs(IBackupAccountProvider accountProvider, string tableName)
+        {
+            return new BlobStorageProvider(accountProvider.GetStorageAccount()).FlatBlobList(ContainerName, GetTablePrefix(tableName));
         }
     }
 }

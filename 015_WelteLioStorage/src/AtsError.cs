@@ -11,5 +11,8 @@ namespace WelteLio.Storage
         ResourceNotFound,
 
         Unknown,
+
+        PreConditionFailed = ConditionNotMet,
+        NoEntityFound = ResourceNotFound,
     }
 }

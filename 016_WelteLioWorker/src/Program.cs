@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using Castle.MicroKernel.Registration;
+using WelteLio.Backup;
 using WelteLio.CastleWidsorTypeProvider;
 using WelteLio.Messaging;
 
@@ -23,7 +24,8 @@ namespace WelteLio.Worker
             PerformanceCountersInstaller.CreateCustomCounters(false);
             DefaultTypeProvider.Default.Container.Register(Component.For<IBus>().ImplementedBy<BusClient>().LifestyleTransient());
 
-            var service = BusService.Service.ConfigureQueuesFromFile();
+            var service = BusService.Service.ConfigureQueuesFromFile()
+                .RegisterHandlers(typeof(BackupHandlersAssemblyMarker).Assembly);
             service.Start();
             WelteLio.Utils.LogHelper.GetCurrentAssemblyLogger().Info("Polling the queues {0}",
                 string.Join(", ", service.QueueServices.Select(q => q.QueueName)));

@@ -1,3 +1,4 @@
+using System;
 using WelteLio.Storage;
 using System.Xml;
 using System.Xml.Linq;
@@ -11,6 +12,16 @@ namespace WelteLio.Backup.Impl
     /// </summary>
     private const int UnknownSize = -42;
     private int _approxEntitySize = UnknownSize;
+
+    public BackupEntity()
+    {
+    }
+
+    public BackupEntity(string partitionKey, string rowKey)
+    {
+      PartitionKey = partitionKey;
+      RowKey = rowKey;
+    }
 
     public override XElement EntryElement
     {
@@ -42,6 +53,13 @@ namespace WelteLio.Backup.Impl
     public void WriteTo(XmlWriter writer)
     {
       EntryElement.WriteTo(writer);
+    }
+
+    public int CompareTo(BackupEntity value)
+    {
+      // Orders by the partition key, then the row key, joined with '@' and compared in the
+      // invariant culture.
+      return StringComparer.InvariantCulture.Compare(PartitionKey + '@' + RowKey, value.PartitionKey + '@' + value.RowKey);
     }
   }
 }

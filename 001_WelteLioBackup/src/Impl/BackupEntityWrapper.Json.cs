@@ -14,7 +14,7 @@ namespace WelteLio.Backup.Impl
         {
             Entity = entity;
             // Serialized once up front, so the size estimate and the written bytes agree.
-            SerializedString = StreamUtils.StringToByteArray(Serialization.DefaultJsonSerializer.Serialize(entity));
+            SerializedString = StreamUtils.StringToByteArray(WelteLio.Utils.JsonSerialization.DefaultJsonSerializer.SerializeToString(entity));
         }
 
         public string PartitionKey

@@ -32,6 +32,13 @@ namespace WelteLio.Backup.Impl
             }
         }
 
+        /// <summary>
+        /// Counts only; the caller turns flushing off.
+        /// </summary>
+        public CountingZipStreamWrapper(Stream innerStream) : this(innerStream, long.MaxValue, null)
+        {
+        }
+
         public CountingZipStreamWrapper(Stream innerStream, long flushAfterEach, Func<Stream, long> aproxLength)
         {
             InnerStream = innerStream;

@@ -55,7 +55,7 @@ namespace WelteLio.Backup.Impl
         {
             var fullPath = Path.Combine(BaseFolder, backupContainerName);
             // Strips the base path and its separator to leave only the subfolder name.
-            return !Directory.Exists(fullPath) ? new string[] {} : Directory.EnumerateDirectories(fullPath).Select(dir => dir.Substring(fullPath.Length + 1)).ToList();
+            return !Directory.Exists(fullPath) ? new List<string>() : Directory.EnumerateDirectories(fullPath).Select(dir => dir.Substring(fullPath.Length + 1)).ToList();
         }
 
         public class LocalFileSystemTableBackupWriter : ITableBackupWriter

@@ -181,5 +181,41 @@ namespace WelteLio.Backup.Resources {
                 return ResourceManager.GetString("wrong_metafile_format", resourceCulture);
             }
         }
+            
+        /// <summary>
+        ///   Looks up a localized string similar to The backup task is incomplete.
+        /// </summary>
+        internal static string backup_task_incomplete {
+            get {
+                return ResourceManager.GetString("backup_task_incomplete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Failed to check the backup progress.
+        /// </summary>
+        internal static string failed_check_backup_progress {
+            get {
+                return ResourceManager.GetString("failed_check_backup_progress", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The restore task is incomplete.
+        /// </summary>
+        internal static string restore_task_incomplete {
+            get {
+                return ResourceManager.GetString("restore_task_incomplete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Failed to check the restore progress.
+        /// </summary>
+        internal static string failed_check_restore_progress {
+            get {
+                return ResourceManager.GetString("failed_check_restore_progress", resourceCulture);
+            }
+        }
     }
 }

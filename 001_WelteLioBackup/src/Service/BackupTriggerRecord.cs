@@ -63,5 +63,26 @@ namespace WelteLio.Backup.Service
                 Log.ErrorException(string.Empty, e);
             }
         }
+
+        public void SetCompleted(bool successful, DateTime completed)
+        {
+            if (Entity == null)
+                return;
+
+            try
+            {
+                Entity.Successful = successful;
+                Entity.Completed = completed;
+
+                // ReSharper disable once PossibleNullReferenceException
+                ProgressContext.MarkAsModified(Entity);
+
+                ProgressContext.SaveChanges();
+            }
+            catch (Exception e)
+            {
+                Log.ErrorException(string.Empty, e);
+            }
+        }
     }
 }

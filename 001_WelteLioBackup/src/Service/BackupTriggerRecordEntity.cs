@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 using JalneBex.Storage.DataServicesUtils;
 
 namespace WelteLio.Backup.Service
@@ -24,5 +25,10 @@ namespace WelteLio.Backup.Service
         public string BackupId { get; set; }
         public string BackupContainer { get; set; }
         public int ProgressRecordsNumber { get; set; }
+        /// <summary>
+        /// Completed and Successful stay null until the progress monitor sees the backup end.
+        /// </summary>
+        public DateTime? Completed { get; set; }
+        public bool? Successful { get; set; }
     }
 }

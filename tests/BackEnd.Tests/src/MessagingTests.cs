@@ -3,7 +3,9 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using Castle.MicroKernel.Registration;
 using Microsoft.WindowsAzure.StorageClient;
+using WelteLio.CastleWidsorTypeProvider;
 using WelteLio.Messaging;
 using WelteLio.Messaging.Core;
 using WelteLio.Storage;
@@ -61,7 +63,9 @@ namespace BackEnd.Tests
         public BusFixture()
         {
             PerformanceCountersInstaller.CreateCustomCounters(false);
-            Service = new BusService().ConfigureQueuesFromFile().RegisterHandler<OrderHandler>().RegisterHandler<MappedHandler>();
+            DefaultTypeProvider.Default.Container.Register(Component.For<IBus>().ImplementedBy<BusClient>().LifestyleTransient());
+            Service = new BusService().ConfigureQueuesFromFile().RegisterHandler<OrderHandler>().RegisterHandler<MappedHandler>()
+                .RegisterHandlers(typeof(WelteLio.Backup.BackupHandlersAssemblyMarker).Assembly);
             Service.Start();
         }
 
@@ -92,7 +96,13 @@ namespace BackEnd.Tests
         }
     }
 
-    public class MessagingTests : IClassFixture<BusFixture>
+    [CollectionDefinition("bus")]
+    public class BusCollection : ICollectionFixture<BusFixture>
+    {
+    }
+
+    [Collection("bus")]
+    public class MessagingTests
     {
         public static readonly ConcurrentQueue<string> Seen = new ConcurrentQueue<string>();
         public static readonly ConcurrentQueue<string> Handled = new ConcurrentQueue<string>();

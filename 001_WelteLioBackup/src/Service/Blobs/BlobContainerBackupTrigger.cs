@@ -45,7 +45,7 @@ namespace WelteLio.Backup.Service.Blobs
                 // Rolling weekday backups reuse one container per weekday, so last week's contents
                 // are deleted before it is refilled.
                 if(configuration.BackupType == BackupType.RollingWeekDay)
-                    new BlobStorageProvider().DeleteContainer(backupContainer);
+                    new BlobStorageProvider(DefaultBackupAccountProvider.Default.GetStorageAccount()).DeleteContainer(backupContainer);
 
                 BackupTriggerRecord.CreateTablesIfNotExist();
                 BackupProgressRecord.CreateTablesIfNotExist();

@@ -36,7 +36,7 @@ namespace WelteLio.Backup.Service.Blobs
                 {
                     // Thrown from finally so a failure while saving the progress record cannot
                     // hide the restore error.
-                    throw new DontBotherAgainException(String.Format(Text.restore_failed, message.BaseContainerName, message.BaseContainerName), e);
+                    throw new DontBotherAgainException(String.Format(Text.restore_failed, message.OriginalContainerName, message.BaseContainerName), e);
                 }
             }
         }

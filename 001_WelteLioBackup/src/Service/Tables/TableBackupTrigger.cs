@@ -49,7 +49,7 @@ namespace WelteLio.Backup.Service.Tables
                     // Note: this is NOT a cleanup of old backup sets for a backup job that 'may' be still running and actually still taking backup (which would result in an unusable/uncompleted backup)
                     // This call assumes the max backup set completion time has elapsed (and is thus unused), thus we can 'safely' clean it up now and use a new set for this backup
 
-                    var provider = new BlobStorageProvider();
+                    var provider = new BlobStorageProvider(DefaultBackupAccountProvider.Default.GetStorageAccount());
                     // Clears last week's set for this weekday before the new backup writes into
                     // it.
                     provider.DeleteContainer(backupContainerName);
