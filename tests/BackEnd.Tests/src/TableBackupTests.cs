@@ -85,6 +85,16 @@ namespace BackEnd.Tests
             TableRestoreTrigger.Trigger(trigger.BackupContainer, DateTime.UtcNow, new BusClient(), new TableRestoreJob { TableName = "backupsource", MaxDegreeOfParallelism = 2 });
             Wait.For(() => { try { return All().Length == 250; } catch (Exception) { return false; } });
             Assert.Equal(original, All());
+
+            // over existing rows: a changed row gets its backed-up values back
+            var changing = SimpleContextBase.CreateInstance<ISourceContext>();
+            var row = changing.SourceRows.Where(r => r.RowKey == "r7").ToList().Single();
+            row.Text = "changed";
+            changing.MarkAsModified(row);
+            changing.SaveChanges();
+            TableRestoreTrigger.Trigger(trigger.BackupContainer, DateTime.UtcNow, new BusClient(), new TableRestoreJob { TableName = "backupsource", MaxDegreeOfParallelism = 1 });
+            Wait.For(() => All().SequenceEqual(original));
+            Wait.For(() => RestoreProgress.CreateContext().RestoreProgressRecords.ToList().All(r => r.Successful == true));
         }
     }
 }
