@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Builds every part and runs all tests under Mono, with the storage service stand-in running on
-# loopback over a fresh data folder. Installs Mono and the SMTP server from Debian when missing.
+# Builds every part and runs all tests under Mono, with the storage service stand-in and the SMTP
+# server (port 2525, into a fresh maildir: BACKEND_TEST_MAILBOX) running on loopback over a fresh
+# data folder. Installs Mono and the SMTP server from Debian when missing.
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
@@ -9,9 +10,12 @@ if ! command -v mono >/dev/null || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/de
 fi
 dotnet build BackEnd.sln
 export BACKEND_STORAGE_DATA="$(mktemp -d)"
+export BACKEND_TEST_MAILBOX="$BACKEND_STORAGE_DATA/mail"
 mono stubs/StorageService/bin/Debug/net48/StorageService.exe &
 service=$!
-trap 'kill $service 2>/dev/null; rm -rf "$BACKEND_STORAGE_DATA"' EXIT
+/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$BACKEND_TEST_MAILBOX" &
+smtp=$!
+trap 'kill $service $smtp 2>/dev/null; rm -rf "$BACKEND_STORAGE_DATA"' EXIT
 sleep 2
-kill -0 $service  # the service must be listening (its ports free)
+kill -0 $service $smtp  # both must be listening (their ports free)
 dotnet test BackEnd.sln --no-build

@@ -19,7 +19,7 @@ namespace WelteLio.Email.Relay
             get { return NestedRelayConfiguration.Nested; }
         }
 
-        public ISmtpClientFactory SmtpClientFactory { get; set; }
+        public QueueMessaging.ISmtpClientFactory SmtpClientFactory { get; set; }
 
         public IMailMessageComposer MailMessageComposer { get; set; }
         public IAzureMessageSerializer QueueMessageSerializer { get; set; }
@@ -67,7 +67,7 @@ namespace WelteLio.Email.Relay
                 Hour = 6
             };
 
-            SmtpClientFactory = new DefaultSmtpClientFactory();
+            SmtpClientFactory = new QueueMessaging.DefaultSmtpClientFactory();
             MailMessageComposer = new MailMessageComposer();
         }
 
@@ -87,7 +87,7 @@ namespace WelteLio.Email.Relay
             return this;
         }
 
-        public EmailRelayConfig Configure(ISmtpClientFactory smtpClientFactory)
+        public EmailRelayConfig Configure(QueueMessaging.ISmtpClientFactory smtpClientFactory)
         {
             SmtpClientFactory = smtpClientFactory;
             return this;

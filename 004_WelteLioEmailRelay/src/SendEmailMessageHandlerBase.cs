@@ -63,10 +63,11 @@ namespace WelteLio.Email.Relay
             catch (SmtpException e)
             {
                 // SMTP failures are logged and then handed to the subclass; if it returns without
-                // throwing, Handle ends normally.
+                // throwing, the exception goes on, so the queue keeps the message for a retry.
                 Log.ErrorException(string.Format(Resources.Text.failed_send_email, email), e);
 
                 OnSmtpException(email, e);
+                throw;
             }
             catch (LorrafenEmailException e)
             {

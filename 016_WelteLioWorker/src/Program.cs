@@ -4,6 +4,7 @@ using System.Threading;
 using Castle.MicroKernel.Registration;
 using WelteLio.Backup;
 using WelteLio.CastleWidsorTypeProvider;
+using WelteLio.Email.Relay;
 using WelteLio.Messaging;
 
 namespace WelteLio.Worker
@@ -24,9 +25,9 @@ namespace WelteLio.Worker
             PerformanceCountersInstaller.CreateCustomCounters(false);
             DefaultTypeProvider.Default.Container.Register(Component.For<IBus>().ImplementedBy<BusClient>().LifestyleTransient());
 
-            var service = BusService.Service.ConfigureQueuesFromFile()
-                .RegisterHandlers(typeof(BackupHandlersAssemblyMarker).Assembly);
-            service.Start();
+            var service = BusService.Service.ConfigureQueuesFromFile();
+            EmailRelayConfig.Config.ConfigureQueuesFromFile(service);
+            service.RegisterHandlers(typeof(BackupHandlersAssemblyMarker).Assembly).Start();
             WelteLio.Utils.LogHelper.GetCurrentAssemblyLogger().Info("Polling the queues {0}",
                 string.Join(", ", service.QueueServices.Select(q => q.QueueName)));
 

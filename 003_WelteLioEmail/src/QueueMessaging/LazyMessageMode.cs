@@ -9,5 +9,10 @@ namespace WelteLio.Email.QueueMessaging
 		OriginalyLazy,
 		OriginalyVeryLazy,
 		OriginalyVeryLazyButForwardedFromLazy,
+
+		// the names the relay's handlers use
+		Immediate = OriginalyLazy,
+		Singleton = OriginalyVeryLazy,
+		OnAnyEmailServiceProvider = OriginalyVeryLazyButForwardedFromLazy,
 	}
 }

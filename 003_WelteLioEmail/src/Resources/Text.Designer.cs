@@ -100,5 +100,23 @@ namespace WelteLio.Email.Resources {
                 return ResourceManager.GetString("no_recipients", resourceCulture);
             }
         }
+            
+        /// <summary>
+        ///   Looks up a localized string similar to Failed to send the email.
+        /// </summary>
+        internal static string failed_send_email {
+            get {
+                return ResourceManager.GetString("failed_send_email", resourceCulture);
+            }
+        }
+            
+        /// <summary>
+        ///   Looks up a localized string similar to Email {0} was sent successfully.
+        /// </summary>
+        internal static string email_successfully_sent {
+            get {
+                return ResourceManager.GetString("email_successfully_sent", resourceCulture);
+            }
+        }
     }
 }

@@ -64,7 +64,9 @@ namespace BackEnd.Tests
         {
             PerformanceCountersInstaller.CreateCustomCounters(false);
             DefaultTypeProvider.Default.Container.Register(Component.For<IBus>().ImplementedBy<BusClient>().LifestyleTransient());
-            Service = new BusService().ConfigureQueuesFromFile().RegisterHandler<OrderHandler>().RegisterHandler<MappedHandler>()
+            Service = new BusService().ConfigureQueuesFromFile();
+            WelteLio.Email.Relay.EmailRelayConfig.Config.ConfigureQueuesFromFile(Service);
+            Service.RegisterHandler<OrderHandler>().RegisterHandler<MappedHandler>()
                 .RegisterHandlers(typeof(WelteLio.Backup.BackupHandlersAssemblyMarker).Assembly);
             Service.Start();
         }
