@@ -110,17 +110,15 @@ namespace WelteLio.Storage
         }
 
         /// <summary>
-        /// Returns true outside a role environment, or when the development account is forced.
-        /// Otherwise the configured connection string must equal the emulator shortcut, ignoring
-        /// case.
+        /// Returns true when the development account is forced, or when the factory's account is
+        /// the emulator's (its table endpoint).
         /// </summary>
         public static bool TryGuessIsItDevFabric()
         {
-            if(!RoleEnvironment.IsAvailable || AzureStorageAccountFactory.UseDevelopmentStorageAccount)
+            if(AzureStorageAccountFactory.UseDevelopmentStorageAccount)
                 return true;
 
-            var connectionString = RoleEnvironment.GetConfigurationSettingValue(AzureStorageAccountFactory.DefaultConnectionStringKey);
-            return String.Compare(connectionString, "UseDevelopmentStorage=true", StringComparison.OrdinalIgnoreCase) == 0;
+            return AzureStorageAccountFactory.Create().TableEndpoint == Microsoft.WindowsAzure.CloudStorageAccount.DevelopmentStorageAccount.TableEndpoint;
         }
 
         /// <summary>

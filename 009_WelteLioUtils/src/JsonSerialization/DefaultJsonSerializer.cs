@@ -35,7 +35,9 @@ namespace WelteLio.Utils.JsonSerialization
 
         public T Deserialize<T>(Stream stream)
         {
-            return DeserializeFromString<T>(StreamUtils.StreamToString(stream));
+            // A missing stream (e.g. a missing blob) reads as null.
+            var text = StreamUtils.StreamToString(stream);
+            return text == null ? default(T) : DeserializeFromString<T>(text);
         }
     }
 }

@@ -230,3 +230,29 @@ namespace BackEnd.Tests
         }
     }
 }
+
+namespace BackEnd.Tests
+{
+    public class AccountFactoryTests
+    {
+        [Fact]
+        public void FactoryPrefersItsConnectionStringAndGuessesTheEmulatorFromTheAccount()
+        {
+            Assert.Equal(new System.Uri("http://127.0.0.1:10002/devstoreaccount1"), AzureStorageAccountFactory.Create().TableEndpoint);
+            Assert.True(TableStorageUtils.TryGuessIsItDevFabric());
+            try
+            {
+                AzureStorageAccountFactory.DefaultConnectionString = "DefaultEndpointsProtocol=http;AccountName=other;AccountKey=a2V5;TableEndpoint=http://127.0.0.1:10002/other";
+                Assert.Equal("other", AzureStorageAccountFactory.Create().Credentials.AccountName);
+                Assert.False(TableStorageUtils.TryGuessIsItDevFabric());
+                string published = null;
+                AzureStorageAccountFactory.GetConfigurationSettingPublisher()("any", value => { published = value; return true; });
+                Assert.Equal(AzureStorageAccountFactory.DefaultConnectionString, published);
+            }
+            finally
+            {
+                AzureStorageAccountFactory.DefaultConnectionString = null;
+            }
+        }
+    }
+}
