@@ -25,6 +25,24 @@ namespace BackEnd.Tests
     }
 
     /// <summary>
+    /// Keeps what a handler sends.
+    /// </summary>
+    public class RecordingBus : IBus
+    {
+        public readonly System.Collections.Generic.List<IMessage> Sent = new System.Collections.Generic.List<IMessage>();
+
+        public void Send(params IMessage[] messages)
+        {
+            Sent.AddRange(messages);
+        }
+
+        public void Publish(params IMessage[] messages)
+        {
+            Sent.AddRange(messages);
+        }
+    }
+
+    /// <summary>
     /// Emails through the relay's queues to the SMTP server that test.sh starts.
     /// </summary>
     [Collection("bus")]
@@ -66,6 +84,55 @@ namespace BackEnd.Tests
             var text = Encoding.UTF8.GetString(notice.AsBytes);
             Assert.Contains("\"sent\"", text);
             Assert.Contains(subject, text);
+        }
+
+        /// <summary>
+        /// The relay's rules for a failed delivery, with the SMTP server unreachable: retry in the
+        /// same queue, then forward immediate to lazy, lazy to very lazy, and a very lazy one ends
+        /// with its failure notice; a lazy email waits for its time.
+        /// </summary>
+        [Fact]
+        public void FailedDeliveriesAreRetriedThenForwardedThenNoticed()
+        {
+            var email = new LorrafenEmailComposer("tests", "sender@example.org").To("first@example.org").Subject("Unsent").TextBody("words").Email;
+            EmailProvidersFactory.Factory.EmailPersistence.Write(email);
+            var config = WelteLio.Email.Relay.EmailRelayConfig.Config;
+            var smtp = config.SmtpClientFactory;
+            config.SmtpClientFactory = new UnreachableSmtp();
+            try
+            {
+                var bus = new RecordingBus();
+                var immediate = new WelteLio.Email.Relay.SendEmailMessageHandler(bus) { DequeueCount = 1 };
+                Assert.Throws<SmtpException>(() => immediate.Handle(new SendEmailMessage { EmailId = email.Id }));
+                Assert.Empty(bus.Sent);
+                immediate.DequeueCount = config.MaximumOperationalDequeueCount;
+                Assert.Throws<DontBotherAgainException>(() => immediate.Handle(new SendEmailMessage { EmailId = email.Id }));
+                Assert.IsType<SendLazyEmailMessage>(bus.Sent.Single());
+
+                var lazy = new WelteLio.Email.Relay.SendLazyEmailMessageHandler(bus) { DequeueCount = 1 };
+                Assert.Throws<SkipMessageThisTimeException>(() => lazy.Handle(new SendLazyEmailMessage { EmailId = email.Id }));
+                lazy.DequeueCount = config.MaximumOperationalDequeueCount;
+                Assert.Throws<DontBotherAgainException>(() => lazy.Handle(new SendLazyEmailMessage(0) { EmailId = email.Id }));
+                Assert.Equal(LazyMessageMode.OnAnyEmailServiceProvider, ((SendVeryLazyEmailMessage)bus.Sent.Last()).Mode);
+
+                var veryLazy = new WelteLio.Email.Relay.SendVeryLazyEmailMessageHandler(bus) { DequeueCount = config.MaximumOperationalDequeueCount };
+                var failure = new DeliveryNotice { Outcome = "failed" };
+                Assert.Throws<DontBotherAgainException>(() => veryLazy.Handle(new SendVeryLazyEmailMessage(0) { EmailId = email.Id, Mode = LazyMessageMode.Singleton, MessageOnFailure = failure }));
+                Assert.Same(failure, bus.Sent.Last());
+                Assert.Equal("Unsent", failure.Subject);
+            }
+            finally
+            {
+                config.SmtpClientFactory = smtp;
+            }
+        }
+
+        private class UnreachableSmtp : ISmtpClientFactory
+        {
+            public ISmtpClient GetSmtpClient(LorrafenEmailId emailId)
+            {
+                return new DefaultSmtpClientFactory.DefaultSmtpClient("127.0.0.1", 1);
+            }
         }
     }
 }
