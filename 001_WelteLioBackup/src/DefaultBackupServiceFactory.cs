@@ -11,7 +11,8 @@ namespace WelteLio.Backup
     public class DefaultBackupServiceFactory : IBackupServiceFactory
     {
         // The Azure configuration setting name for the connection string of the storage account to be used to store the backup.
-        public const string BackupAccountConfigirationKey = "DefaultBackupServiceFactory.GetStorageAccount.ConnectionString";
+        // The same setting as DefaultBackupAccountProvider reads: one backup account.
+        public const string BackupAccountConfigirationKey = DefaultBackupAccountProvider.BackupAccountConfigirationKey;
 
         // DefaultBackupServiceFactory default instance.
         private static IBackupServiceFactory _default;

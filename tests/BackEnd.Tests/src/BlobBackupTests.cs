@@ -107,6 +107,47 @@ namespace BackEnd.Tests
         }
     }
 
+    public class LocalFileSystemBackupTests
+    {
+        [Fact]
+        public void ContainerBacksUpToFilesAndRestoresBlockAndPageBlobs()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "filebackup" + Guid.NewGuid().ToString("N"));
+            var block = AzureStorageAccountFactory.GetBlockBlobReference("filesrc/notes/a.txt");
+            block.Container.CreateIfNotExist();
+            block.Properties.ContentType = "text/plain";
+            block.Metadata.Add("kind", "notes");
+            block.UploadFromStream(StreamUtils.StringToStream("block content"));
+            var page = AzureStorageAccountFactory.GetPageBlobReference("filesrc/disk.vhd");
+            page.Create(2048);
+            page.WritePages(new System.IO.MemoryStream(Enumerable.Repeat((byte)7, 512).ToArray()), 1024);
+            try
+            {
+                new BlobContainerBackupToLocalFileSystem().Backup("filesrc", folder, null);
+                block.Delete();
+                page.Delete();
+
+                BlobContainerRestoreFromLocalFileSystem.Restore("filesrc", folder);
+
+                Assert.Equal("block content", AzureStorageAccountFactory.GetBlobReference("filesrc/notes/a.txt").OpenRead().StreamToString());
+                block.FetchAttributes();
+                Assert.Equal("text/plain", block.Properties.ContentType);
+                Assert.Equal("notes", block.Metadata["kind"]);
+                var restored = AzureStorageAccountFactory.GetPageBlobReference("filesrc/disk.vhd");
+                Assert.Equal(new[] { 1024L, 1535L }, restored.GetPageRanges().SelectMany(r => new[] { r.StartOffset, r.EndOffset }).ToArray());
+                var bytes = new System.IO.MemoryStream();
+                restored.DownloadToStream(bytes);
+                Assert.Equal(2048, bytes.Length);
+                Assert.Equal(7, bytes.ToArray()[1500]);
+                Assert.Equal(0, bytes.ToArray()[10]);
+            }
+            finally
+            {
+                System.IO.Directory.Delete(folder, true);
+            }
+        }
+    }
+
     public class OneLevelName : BlobName
     {
         [BlobNamePart(0)]
