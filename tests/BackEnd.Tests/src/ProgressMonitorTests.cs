@@ -40,5 +40,26 @@ namespace BackEnd.Tests
             Assert.Equal(2, result.FailedTaskNames.Count);
             Assert.Contains("The backup task is incomplete.", result.FailureReasons);
         }
+
+        [Fact]
+        public void RestoreMonitorReportsCompleteAndIncompleteRestores()
+        {
+            RestoreDefaultProgressMonitor.PollingTimeout = TimeSpan.FromMilliseconds(50);
+            RestoreDefaultProgressMonitor.RestoreTimeout = TimeSpan.FromMilliseconds(300);
+            RestoreProgress.CreateTablesIfNotExist();
+            var now = DateTime.UtcNow;
+
+            var done = "restore-done-" + Guid.NewGuid();
+            var job = RestoreProgress.Create(done, 1, now, "c", "t1");
+            job.Started();
+            job.Succeeded();
+            Assert.Equal(MonitoringResults.Result.Success, new RestoreDefaultProgressMonitor().Run(done).RunResult);
+
+            var running = "restore-running-" + Guid.NewGuid();
+            RestoreProgress.Create(running, 1, now, "c", "t2").Started();
+            var result = new RestoreDefaultProgressMonitor().Run(running);
+            Assert.Equal(MonitoringResults.Result.Incomplete, result.RunResult);
+            Assert.Contains("The restore task is incomplete.", result.FailureReasons);
+        }
     }
 }
