@@ -69,7 +69,12 @@ namespace BackEnd.Tests
             changing.SaveChanges();
             TableRestoreTrigger.Trigger(trigger.BackupContainer, DateTime.UtcNow, new BusClient(), new TableRestoreJob { TableName = "testitems", MaxDegreeOfParallelism = 1 });
             Wait.For(() => All().SequenceEqual(original));
-            Wait.For(() => RestoreProgress.CreateContext().RestoreProgressRecords.ToList().All(r => r.Successful == true));
+            Wait.For(() => RestoreProgress.CreateContext().RestoreProgressRecords.ToList().Where(r => r.ContainerName == trigger.BackupContainer).All(r => r.Successful == true));
+
+            // the same backup read block by block by XmlTableRestore
+            context.DeleteTables();
+            new WelteLio.Backup.XmlTableRestore(new WelteLio.Backup.TableBackupBlobNameProvider(trigger.BackupContainer, "tables-xml"), "testitems").Restore(2);
+            Assert.Equal(original, All());
         }
     }
 }
