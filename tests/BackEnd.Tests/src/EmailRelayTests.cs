@@ -120,10 +120,32 @@ namespace BackEnd.Tests
                 Assert.Throws<DontBotherAgainException>(() => veryLazy.Handle(new SendVeryLazyEmailMessage(0) { EmailId = email.Id, Mode = LazyMessageMode.Singleton, MessageOnFailure = failure }));
                 Assert.Same(failure, bus.Sent.Last());
                 Assert.Equal("Unsent", failure.Subject);
+
+                // a permanent refusal is not tried again
+                config.SmtpClientFactory = new RefusingSmtp();
+                var refused = new WelteLio.Email.Relay.SendEmailMessageHandler(bus) { DequeueCount = 1 };
+                Assert.Throws<DontBotherAgainException>(() => refused.Handle(new SendEmailMessage { EmailId = email.Id }));
             }
             finally
             {
                 config.SmtpClientFactory = smtp;
+            }
+        }
+
+        private class RefusingSmtp : ISmtpClientFactory, ISmtpClient
+        {
+            public ISmtpClient GetSmtpClient(LorrafenEmailId emailId)
+            {
+                return this;
+            }
+
+            public void Send(MailMessage message)
+            {
+                throw new SmtpException(SmtpStatusCode.MailboxNameNotAllowed, "553 mailbox name not allowed");
+            }
+
+            public void Dispose()
+            {
             }
         }
 
