@@ -66,6 +66,10 @@ namespace WelteLio.Email.Relay
                 // throwing, the exception goes on, so the queue keeps the message for a retry.
                 Log.ErrorException(string.Format(Resources.Text.failed_send_email, email), e);
 
+                // A refusal that no retry can change ends the email: its failure message goes out.
+                if (!CanTryLater(e))
+                    OnFailureToDeliver(email);
+
                 OnSmtpException(email, e);
                 throw;
             }

@@ -36,7 +36,7 @@ namespace BackEnd.Tests
                     Assert.Equal(new[] { "customers" }, factory.GetTables(container).ToArray());
                     var blob = factory.GetTableBlobs(container, "customers").Single();
                     using (var reader = factory.GetTableRestoreReader(blob))
-                        Assert.Equal(new[] { "first block", "second" }, reader.GetBlocks().Select(b => b.StreamToString()).ToArray());
+                        Assert.Equal(new[] { "first block", "second" }, reader.GetBlocks().Select(b => { using (b) return b.StreamToString(); }).ToArray());
                 }
             }
             finally

@@ -121,10 +121,12 @@ namespace BackEnd.Tests
                 Assert.Same(failure, bus.Sent.Last());
                 Assert.Equal("Unsent", failure.Subject);
 
-                // a permanent refusal is not tried again
+                // a permanent refusal is not tried again, and its failure notice goes out
                 config.SmtpClientFactory = new RefusingSmtp();
                 var refused = new WelteLio.Email.Relay.SendEmailMessageHandler(bus) { DequeueCount = 1 };
-                Assert.Throws<DontBotherAgainException>(() => refused.Handle(new SendEmailMessage { EmailId = email.Id }));
+                var notice = new DeliveryNotice { Outcome = "refused" };
+                Assert.Throws<DontBotherAgainException>(() => refused.Handle(new SendEmailMessage { EmailId = email.Id, MessageOnFailure = notice }));
+                Assert.Same(notice, bus.Sent.Last());
             }
             finally
             {
