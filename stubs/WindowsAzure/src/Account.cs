@@ -54,8 +54,6 @@ namespace Microsoft.WindowsAzure
         public const string DevelopmentAccountName = "devstoreaccount1";
         public const string DevelopmentAccountKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
 
-        private static Action<string, Func<string, bool>> _configurationSettingPublisher;
-
         public CloudStorageAccount(StorageCredentials credentials, Uri blobEndpoint, Uri queueEndpoint, Uri tableEndpoint)
         {
             Credentials = credentials;
@@ -125,24 +123,7 @@ namespace Microsoft.WindowsAzure
 
         public static void SetConfigurationSettingPublisher(Action<string, Func<string, bool>> configurationSettingPublisher)
         {
-            _configurationSettingPublisher = configurationSettingPublisher;
-        }
-
-        /// <summary>
-        /// Asks the publisher for the setting's value and parses it.
-        /// </summary>
-        public static CloudStorageAccount FromConfigurationSetting(string settingName)
-        {
-            if (_configurationSettingPublisher == null)
-                throw new InvalidOperationException("SetConfigurationSettingPublisher needs to be called first");
-
-            CloudStorageAccount account = null;
-            _configurationSettingPublisher(settingName, value =>
-            {
-                account = Parse(value);
-                return true;
-            });
-            return account;
+            // Off Azure the accounts come from connection strings; nothing asks the publisher.
         }
     }
 }

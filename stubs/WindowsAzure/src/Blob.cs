@@ -41,8 +41,6 @@ namespace Microsoft.WindowsAzure.StorageClient
     public class BlobAttributes
     {
         public Uri Uri { get; internal set; }
-        public BlobProperties Properties { get; internal set; }
-        public NameValueCollection Metadata { get; internal set; }
     }
 
     public interface IListBlobItem
@@ -65,9 +63,7 @@ namespace Microsoft.WindowsAzure.StorageClient
 
     public class ListBlockItem
     {
-        public string Name { get; internal set; }
         public long Size { get; internal set; }
-        public bool Committed { get; internal set; }
     }
 
     /// <summary>
@@ -245,11 +241,6 @@ namespace Microsoft.WindowsAzure.StorageClient
                 throw StorageClientException.NotFound(StorageErrorCode.ContainerNotFound, Name);
         }
 
-        public CloudBlob GetBlobReference(string blobName)
-        {
-            return new CloudBlob(this, blobName);
-        }
-
         internal IEnumerable<IListBlobItem> ListBlobs(string prefix, bool flat)
         {
             if (!Exists)
@@ -299,7 +290,7 @@ namespace Microsoft.WindowsAzure.StorageClient
 
         public BlobAttributes Attributes
         {
-            get { return new BlobAttributes { Uri = Uri, Properties = Properties, Metadata = Metadata }; }
+            get { return new BlobAttributes { Uri = Uri }; }
         }
 
         public CloudBlockBlob ToBlockBlob { get { return Copy(new CloudBlockBlob(Container, Name)); } }
@@ -515,7 +506,7 @@ namespace Microsoft.WindowsAzure.StorageClient
 
         public IEnumerable<ListBlockItem> DownloadBlockList(BlockListingFilter filter, BlobRequestOptions options)
         {
-            return ReadRecord().Blocks.Select(b => new ListBlockItem { Name = b.Key, Size = b.Value, Committed = true }).ToList();
+            return ReadRecord().Blocks.Select(b => new ListBlockItem { Size = b.Value }).ToList();
         }
     }
 

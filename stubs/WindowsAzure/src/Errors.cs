@@ -16,15 +16,12 @@ namespace Microsoft.WindowsAzure.StorageClient
         BlobNotFound,
         BlobAlreadyExists,
         BadRequest,
-        ConditionFailed,
     }
 
     public static class BlobErrorCodeStrings
     {
         public const string ContainerAlreadyExists = "ContainerAlreadyExists";
         public const string ContainerBeingDeleted = "ContainerBeingDeleted";
-        public const string ContainerNotFound = "ContainerNotFound";
-        public const string BlobNotFound = "BlobNotFound";
     }
 
     public class StorageExtendedErrorInformation

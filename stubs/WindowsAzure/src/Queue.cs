@@ -24,8 +24,6 @@ namespace Microsoft.WindowsAzure.StorageClient
         public string Id { get; internal set; }
         public string PopReceipt { get; internal set; }
         public int DequeueCount { get; internal set; }
-        public DateTime? InsertionTime { get; internal set; }
-        public DateTime? NextVisibleTime { get; internal set; }
     }
 
     internal class QueueRecord
@@ -117,9 +115,7 @@ namespace Microsoft.WindowsAzure.StorageClient
                     {
                         Id = Path.GetFileNameWithoutExtension(file),
                         PopReceipt = record.PopReceipt,
-                        DequeueCount = record.DequeueCount,
-                        InsertionTime = record.InsertionTime,
-                        NextVisibleTime = record.NextVisibleTime
+                        DequeueCount = record.DequeueCount
                     };
                 }
                 return null;

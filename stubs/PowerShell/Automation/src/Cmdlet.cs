@@ -9,8 +9,6 @@ namespace System.Management.Automation
 {
     public enum ErrorCategory
     {
-        NotSpecified = 0,
-        InvalidArgument = 5,
         InvalidOperation = 8,
     }
 
@@ -19,15 +17,9 @@ namespace System.Management.Automation
         public ErrorRecord(Exception exception, string errorId, ErrorCategory errorCategory, object targetObject)
         {
             Exception = exception;
-            ErrorId = errorId;
-            CategoryInfo = errorCategory;
-            TargetObject = targetObject;
         }
 
         public Exception Exception { get; private set; }
-        public string ErrorId { get; private set; }
-        public ErrorCategory CategoryInfo { get; private set; }
-        public object TargetObject { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
