@@ -1,27 +1,16 @@
-using System;
 using WelteLio.Storage;
 using System.Xml;
 using System.Xml.Linq;
 
 namespace WelteLio.Backup.Impl
 {
-  public class BackupEntity : XmlTableServiceEntity
+  public partial class BackupEntity : XmlTableServiceEntity
   {
     /// <summary>
     /// Marker value meaning the size has not been computed yet.
     /// </summary>
     private const int UnknownSize = -42;
     private int _approxEntitySize = UnknownSize;
-
-    public BackupEntity()
-    {
-    }
-
-    public BackupEntity(string partitionKey, string rowKey)
-    {
-      PartitionKey = partitionKey;
-      RowKey = rowKey;
-    }
 
     public override XElement EntryElement
     {
@@ -53,13 +42,6 @@ namespace WelteLio.Backup.Impl
     public void WriteTo(XmlWriter writer)
     {
       EntryElement.WriteTo(writer);
-    }
-
-    public int CompareTo(BackupEntity value)
-    {
-      // Orders by the partition key, then the row key, joined with '@' and compared in the
-      // invariant culture.
-      return StringComparer.InvariantCulture.Compare(PartitionKey + '@' + RowKey, value.PartitionKey + '@' + value.RowKey);
     }
   }
 }
