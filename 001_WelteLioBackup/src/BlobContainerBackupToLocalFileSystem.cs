@@ -106,6 +106,11 @@ namespace WelteLio.Backup
             {
                 destinationFileName = FileBackupBlobInfo.MakeSpecialMetaFileNameFor(destinationBaseFolder, sourceContainerName);
             }
+            catch (NotSupportedException)
+            {
+                // A colon inside the path, such as "c/a:b", is refused on Windows.
+                destinationFileName = FileBackupBlobInfo.MakeSpecialMetaFileNameFor(destinationBaseFolder, sourceContainerName);
+            }
             
             DownloadBlob(sourceBlobName, FileBackupBlobInfo.MetaFileNameToContent(destinationFileName));
         }

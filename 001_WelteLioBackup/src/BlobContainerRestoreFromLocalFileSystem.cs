@@ -104,13 +104,18 @@ namespace WelteLio.Backup
 
       foreach (var pageRange in info.PageRanges)
       {
-        // The end offset is inclusive. For example, the range 0..511 gives 512 bytes.
-        var length = (int) (pageRange.EndOffset + 1 - pageRange.StartOffset);
-        var block = new byte[length];
-        sourceStream.Read(block, 0, length);
-        using (var blockStream = new MemoryStream(block))
+        // The service takes at most 4 MB in one page write, so a longer range is written in parts.
+        for (var offset = pageRange.StartOffset; offset <= pageRange.EndOffset; offset += BlobContainerBackupRestoreBase.MaxPagesWriteSize)
         {
-          blob.WritePages(blockStream, pageRange.StartOffset);
+          // The end offset is inclusive. For example, the range 0..511 gives 512 bytes.
+          var length = (int) Math.Min(pageRange.EndOffset + 1 - offset, BlobContainerBackupRestoreBase.MaxPagesWriteSize);
+          var block = new byte[length];
+          // One Read may return fewer bytes than asked for; CopyRangeTo reads the whole part.
+          sourceStream.CopyRangeTo(sourceStream.Position, length, new MemoryStream(block), 64 * 1024);
+          using (var blockStream = new MemoryStream(block))
+          {
+            blob.WritePages(blockStream, offset);
+          }
         }
       }
       return blob;

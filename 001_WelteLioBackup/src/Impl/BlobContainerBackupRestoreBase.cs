@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using WelteLio.Storage;
+using WelteLio.Utils;
 using Microsoft.WindowsAzure;
 using Microsoft.WindowsAzure.StorageClient;
 
@@ -15,6 +16,8 @@ namespace WelteLio.Backup.Impl
         protected abstract CloudStorageAccount GetSourceAccount();
 
         protected abstract CloudStorageAccount GetDestinationAccount();
+
+        internal const int MaxPagesWriteSize = 4 * 1024 * 1024;
 
         protected Func<string, string> MakeDestinationBlobName { get; set; }
 
@@ -57,10 +60,9 @@ namespace WelteLio.Backup.Impl
 
             var sourceBlob = client.GetBlobReference(sourceBlobName);
 
-            // When page blobs are not expected, the attributes are never fetched, and every blob
-            // is copied as a block blob.
-            if (ExpectPageBlobs)
-                sourceBlob.FetchAttributes();
+            // The attributes are fetched for the properties and metadata copied below. When page
+            // blobs are not expected, every blob is copied as a block blob.
+            sourceBlob.FetchAttributes();
 
             var destinationBlob = ExpectPageBlobs && sourceBlob.Properties.BlobType == BlobType.PageBlob
                                     ? CopyPageBlob(sourceBlob.ToPageBlob, MakeDestinationBlobName(sourceBlobName))
@@ -87,7 +89,13 @@ namespace WelteLio.Backup.Impl
 
         private CloudBlob CopyPageBlob(CloudPageBlob sourceBlob, string destinationBlobName)
         {
-            CloudPageBlob destinationBlob = null;
+            var client = GetDestinationAccount().CreateCloudBlobClient();
+
+            // The destination is created at the full source length, also when the source has no
+            // written pages. Only ranges that hold data are written.
+            var destinationBlob = client.GetPageBlobReference(destinationBlobName);
+
+            destinationBlob.Create(sourceBlob.Properties.Length);
 
             var ranges = sourceBlob.GetPageRanges();
 
@@ -95,30 +103,24 @@ namespace WelteLio.Backup.Impl
             {
                 foreach (var range in ranges)
                 {
-                    // A page range's end offset is inclusive. For example, offsets 0 to 511 give
-                    // 512 bytes.
-                    int bytesCount = (int)(range.EndOffset + 1 - range.StartOffset);
-
-                    sourceStream.Seek(range.StartOffset, SeekOrigin.Begin);
-
-                    var buffer = new byte[bytesCount];
-
-                    sourceStream.Read(buffer, 0, bytesCount);
-
-                    // The destination is created at the full source length, and only when the
-                    // first range comes. Only ranges that hold data are written.
-                    if (destinationBlob == null)
+                    // The service takes at most 4 MB in one page write, so a longer range is
+                    // written in parts.
+                    for (var offset = range.StartOffset; offset <= range.EndOffset; offset += MaxPagesWriteSize)
                     {
-                        var client = GetDestinationAccount().CreateCloudBlobClient();
+                        // A page range's end offset is inclusive. For example, offsets 0 to 511 give
+                        // 512 bytes.
+                        int bytesCount = (int)Math.Min(range.EndOffset + 1 - offset, MaxPagesWriteSize);
 
-                        destinationBlob = client.GetPageBlobReference(destinationBlobName);
+                        var buffer = new byte[bytesCount];
 
-                        destinationBlob.Create(sourceBlob.Properties.Length);
-                    }
+                        // One Read may return fewer bytes than asked for; CopyRangeTo reads until
+                        // the whole part is in the buffer.
+                        sourceStream.CopyRangeTo(offset, bytesCount, new MemoryStream(buffer), 64 * 1024);
 
-                    using (var bufferStream = new MemoryStream(buffer))
-                    {
-                        destinationBlob.WritePages(bufferStream, range.StartOffset);
+                        using (var bufferStream = new MemoryStream(buffer))
+                        {
+                            destinationBlob.WritePages(bufferStream, offset);
+                        }
                     }
                 }
             }

@@ -104,9 +104,10 @@ namespace WelteLio.Backup.Impl
             {
                 var error = TableStorageUtils.ExtractAtsError(e);
 
-                // These two errors end the range quietly, as if the query had run out, so later
-                // entities in the range are not backed up; any other error is logged and rethrown.
-                if (error != AtsError.PropertyIsTooLong && error != AtsError.TransientServerError)
+                // PropertyIsTooLong ends the range quietly, as if the query had run out, so later
+                // entities in the range are not backed up; any other error, a transient server
+                // error too, is logged and rethrown.
+                if (error != AtsError.PropertyIsTooLong)
                 {
                     LogHelper.LogExceptionDetails(Log, e);
                     throw;

@@ -77,9 +77,9 @@ namespace WelteLio.Backup.Service
                 // same backup id. Other types include the time down to the second.
                 case BackupType.RollingWeekDay:
                 case BackupType.Daily:
-                    return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", Enum.GetName(typeof(BackupObjectType), whatObjectType), initiated.ToString("yyyy-MM-dd"), Enum.GetName(typeof(BackupType), backupType));
+                    return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", Enum.GetName(typeof(BackupObjectType), whatObjectType), initiated.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), Enum.GetName(typeof(BackupType), backupType));
                 default:
-                    return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", Enum.GetName(typeof(BackupObjectType), whatObjectType), initiated.ToString("yyyy-MM-dd HH:mm:ss"), Enum.GetName(typeof(BackupType), backupType));
+                    return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", Enum.GetName(typeof(BackupObjectType), whatObjectType), initiated.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), Enum.GetName(typeof(BackupType), backupType));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using WelteLio.Backup.Resources;
 using WelteLio.Storage;
 using WelteLio.Utils;
@@ -57,7 +58,7 @@ namespace WelteLio.Backup.Service
         {
             // Example: Table initiated at 2024-01-02 03:04:05.678Z gives "Table
             // 2024-01-02T03:04:05.678Z".
-            return Enum.GetName(typeof(BackupObjectType), whatRestore) + initiated.ToString(" yyyy-MM-dd'T'HH:mm:ss.fffK");
+            return Enum.GetName(typeof(BackupObjectType), whatRestore) + initiated.ToString(" yyyy-MM-dd'T'HH:mm:ss.fffK", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

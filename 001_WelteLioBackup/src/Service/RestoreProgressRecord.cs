@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using WelteLio.Storage;
 using JalneBex.Utils;
 using NLog;
@@ -74,7 +75,7 @@ namespace WelteLio.Backup.Service
         /// </summary>
         public static string NewRestoreId(BackupObjectType whatRestore, DateTime initiated)
         {
-            return Enum.GetName(typeof(BackupObjectType), whatRestore) + initiated.ToString(" yyyy-MM-dd'T'HH:mm:ss.fffK");
+            return Enum.GetName(typeof(BackupObjectType), whatRestore) + initiated.ToString(" yyyy-MM-dd'T'HH:mm:ss.fffK", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

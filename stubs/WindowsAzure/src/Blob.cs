@@ -527,6 +527,8 @@ namespace Microsoft.WindowsAzure.StorageClient
             pageData.CopyTo(pages);
             if (startOffset % 512 != 0 || pages.Length % 512 != 0 || startOffset + pages.Length > content.Length)
                 throw new StorageClientException(StorageErrorCode.BadRequest, "The page range is invalid.", System.Net.HttpStatusCode.RequestedRangeNotSatisfiable, "InvalidPageRange");
+            if (pages.Length > 4 * 1024 * 1024)  // the service's limit for one page write
+                throw new StorageClientException(StorageErrorCode.BadRequest, "The request body is too large and exceeds the maximum permissible limit.", (System.Net.HttpStatusCode)413, "RequestBodyTooLarge");
             Array.Copy(pages.ToArray(), 0, content, startOffset, pages.Length);
 
             // keep the written ranges merged and in order

@@ -7,6 +7,8 @@ using WelteLio.Backup.Service.Blobs;
 using WelteLio.Messaging;
 using WelteLio.Storage;
 using WelteLio.Utils;
+using Microsoft.WindowsAzure;
+using Microsoft.WindowsAzure.StorageClient;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -19,7 +21,7 @@ namespace BackEnd.Tests
     {
         private static readonly BlobStorageProvider Blobs = new BlobStorageProvider();
 
-        private static void PutBlob(string name, string text)
+        public static void PutBlob(string name, string text)
         {
             var blob = AzureStorageAccountFactory.GetBlockBlobReference(name);
             blob.Properties.ContentType = "text/plain";
@@ -107,8 +109,69 @@ namespace BackEnd.Tests
         }
     }
 
+    /// <summary>
+    /// A backup account other than the default one: the blobs are streamed through this process.
+    /// </summary>
+    public class OtherAccountBackup : BlobContainerBackup
+    {
+        public static readonly CloudStorageAccount Account = CloudStorageAccount.Parse("DefaultEndpointsProtocol=http;AccountName=offsite;AccountKey=a2V5;BlobEndpoint=http://127.0.0.1:10000/offsite");
+
+        protected override CloudStorageAccount GetDestinationAccount()
+        {
+            return Account;
+        }
+    }
+
+    public class OtherAccountBackupTests
+    {
+        [Fact]
+        public void CopiesEmptyAndLargePageBlobsAndEveryBlobsAttributes()
+        {
+            BlobBackupTests.PutBlob("crosssrc/notes.txt", "notes");
+            AzureStorageAccountFactory.GetPageBlobReference("crosssrc/empty.vhd").Create(1024);
+            LocalFileSystemBackupTests.PutLargePageBlob("crosssrc/disk.vhd");
+
+            new OtherAccountBackup().Backup("crosssrc", "copy", null);
+            new OtherAccountBackup { ExpectPageBlobs = false }.Backup("crosssrc", "blockcopy", null);
+
+            var offsite = OtherAccountBackup.Account.CreateCloudBlobClient();
+            var empty = offsite.GetBlobReference("copy/crosssrc/empty.vhd");
+            empty.FetchAttributes();
+            Assert.Equal(BlobType.PageBlob, empty.Properties.BlobType);
+            Assert.Equal(1024, empty.Properties.Length);
+            LocalFileSystemBackupTests.AssertLargePageBlob(offsite.GetPageBlobReference("copy/crosssrc/disk.vhd"));
+            foreach (var notes in new[] { offsite.GetBlobReference("copy/crosssrc/notes.txt"), offsite.GetBlobReference("blockcopy/crosssrc/notes.txt") })
+            {
+                notes.FetchAttributes();
+                Assert.Equal("text/plain", notes.Properties.ContentType);
+                Assert.Equal("test", notes.Metadata["origin"]);
+            }
+        }
+    }
+
     public class LocalFileSystemBackupTests
     {
+        /// <summary>
+        /// A page blob with one written range longer than the 4 MB that one page write takes.
+        /// </summary>
+        public static CloudPageBlob PutLargePageBlob(string name)
+        {
+            var blob = AzureStorageAccountFactory.GetPageBlobReference(name);
+            blob.Container.CreateIfNotExist();
+            blob.Create(6 * 1024 * 1024);
+            for (var i = 0; i < 5; i++)
+                blob.WritePages(new System.IO.MemoryStream(Enumerable.Repeat((byte)(i + 1), 1024 * 1024).ToArray()), 512 + i * 1024 * 1024);
+            return blob;
+        }
+
+        public static void AssertLargePageBlob(CloudPageBlob blob)
+        {
+            Assert.Equal(new[] { 512L, 512L + 5 * 1024 * 1024 - 1 }, blob.GetPageRanges().SelectMany(r => new[] { r.StartOffset, r.EndOffset }).ToArray());
+            var bytes = new System.IO.MemoryStream();
+            blob.DownloadToStream(bytes);
+            Assert.Equal(new byte[512].Concat(Enumerable.Range(1, 5).SelectMany(i => Enumerable.Repeat((byte)i, 1024 * 1024))).Concat(new byte[1024 * 1024 - 512]).ToArray(), bytes.ToArray());
+        }
+
         [Fact]
         public void ContainerBacksUpToFilesAndRestoresBlockAndPageBlobs()
         {
@@ -121,11 +184,13 @@ namespace BackEnd.Tests
             var page = AzureStorageAccountFactory.GetPageBlobReference("filesrc/disk.vhd");
             page.Create(2048);
             page.WritePages(new System.IO.MemoryStream(Enumerable.Repeat((byte)7, 512).ToArray()), 1024);
+            var large = PutLargePageBlob("filesrc/large.vhd");
             try
             {
                 new BlobContainerBackupToLocalFileSystem().Backup("filesrc", folder, null);
                 block.Delete();
                 page.Delete();
+                large.Delete();
 
                 BlobContainerRestoreFromLocalFileSystem.Restore("filesrc", folder);
 
@@ -140,6 +205,7 @@ namespace BackEnd.Tests
                 Assert.Equal(2048, bytes.Length);
                 Assert.Equal(7, bytes.ToArray()[1500]);
                 Assert.Equal(0, bytes.ToArray()[10]);
+                AssertLargePageBlob(AzureStorageAccountFactory.GetPageBlobReference("filesrc/large.vhd"));
             }
             finally
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using WelteLio.Backup.Resources;
 using WelteLio.Backup.Service.Blobs.Config;
@@ -114,12 +115,12 @@ namespace WelteLio.Backup.Service.Blobs
                 case BackupType.Daily:
                     // For example, a daily backup started on 5 March 2012 gives
                     // "backup-blob-daily-2012-03-05".
-                    return "backup-blob-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd");
+                    return "backup-blob-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd", CultureInfo.InvariantCulture);
 
                 default:
                     // Other types add the time to the second, so repeated runs on one day get
                     // separate containers.
-                    return "backup-blob-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd-HH-mm-ss");
+                    return "backup-blob-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
             }
         }
     }

@@ -124,10 +124,10 @@ namespace WelteLio.Backup.Service.Tables
                     return "backup-table-rolling-weekday-" + Enum.GetName(typeof(DayOfWeek), initiated.DayOfWeek).ToLower();
 
                 case BackupType.Daily:
-                    return "backup-table-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd");
+                    return "backup-table-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd", CultureInfo.InvariantCulture);
 
                 default:
-                    return "backup-table-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd-HH-mm-ss");
+                    return "backup-table-" + Enum.GetName(typeof(BackupType), backupType).ToLower() + initiated.ToString("-yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
             }
         }
 
