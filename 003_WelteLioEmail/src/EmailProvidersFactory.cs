@@ -23,6 +23,7 @@ namespace WelteLio.Email
 		[Import]
 		public IEmailPersistence EmailPersistence { get; set; }
 
+		[Import(AllowDefault = true)]
 		public IHtmlConverter HtmlConverter { get; set; }
 
 		/// <summary>
