@@ -234,8 +234,7 @@ namespace JalneBex.Utils
             {
                 get
                 {
-                    var value = Current;
-                    return new DictionaryEntry(value.Key, Current.Value);
+                    return Current;
                 }
             }
         }

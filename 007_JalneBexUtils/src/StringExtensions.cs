@@ -24,9 +24,8 @@ namespace JalneBex.Utils
 
             var strLength = value.Length;
 
-            // start equal to the length is allowed and yields an empty string; only start past the
-            // end throws.
-            if (start < 0 || start > strLength)
+            // Only a negative start throws; a start at or past the end yields an empty string.
+            if (start < 0)
                 throw new ArgumentOutOfRangeException("start");
 
             if (length == 0)

@@ -11,7 +11,8 @@ namespace JalneBex.Utils.AutoMapping
     {
         public PreparedTypeAutoMap(TypeMapper mapper)
         {
-            InnerAutoMap = new TypeAutoMap<T>(mapper);
+            // No source instance: MapTo and MapFrom hand in their own objects.
+            InnerAutoMap = new TypeAutoMap<T>(mapper, null);
         }
 
         protected TypeAutoMap<T> InnerAutoMap { get; set; }

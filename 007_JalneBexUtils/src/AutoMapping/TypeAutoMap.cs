@@ -88,9 +88,10 @@ namespace JalneBex.Utils.AutoMapping
             if(memberExpression == null || memberExpression.Member.MemberType != MemberTypes.Property)
                 throw new ArgumentException(Text.expression_must_be_property, "action");
 
-            // Removes by member name, which finds nothing if the map key is a different query
-            // parameter name; removing a missing key is silently ignored.
-            InitialPropertyMap.Remove(memberExpression.Member.Name);
+            // The map is keyed by query parameter name, which may differ from the member name, so
+            // the entries are found by their property; a property not in the map is ignored.
+            foreach (var key in InitialPropertyMap.Where(x => x.Value.PropertyInfo.Name == memberExpression.Member.Name).Select(x => x.Key).ToList())
+                InitialPropertyMap.Remove(key);
 
             return this;
         }

@@ -70,6 +70,7 @@ namespace BackEnd.Tests
         public void SafeSubstringAndSynchronizedCache()
         {
             Assert.Equal("", "abc".SafeSubstring(3, 2));
+            Assert.Equal("", "abc".SafeSubstring(5, 2));
             Assert.Equal("bc", "abc".SafeSubstring(1, 10));
             var cache = new SynchronizedCache<string, object>();
             var first = cache.FetchOrCreateItem("k", () => new object());

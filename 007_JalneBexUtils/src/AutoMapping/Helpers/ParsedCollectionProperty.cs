@@ -145,8 +145,9 @@ namespace JalneBex.Utils.AutoMapping.Helpers
             if(collection == null)
                 if(isArray)
                 {
-                    // The array is sized up front because items are written by index, not added.
-                    collection = Array.CreateInstance(collectionType.GetElementType(), GetItemCount(value));
+                    // The array is sized up front because items are written by index, not added. A
+                    // string collection takes a text as one item, so its array has one element.
+                    collection = Array.CreateInstance(collectionType.GetElementType(), value is string && UndelyingCollectionType == typeof(string) ? 1 : GetItemCount(value));
                     addMethod = collection.GetType().GetMethod("SetValue", new[] {typeof(object), typeof(int)});
                 }
                 else
