@@ -95,9 +95,19 @@ namespace WelteLio.Scheduler
                     Log.ErrorException(string.Empty, ex);
                 }
 
-                // This sits outside the try, so a failed lease attempt still waits for the next
-                // time instead of retrying at once.
-                next = DelayUntilNextTime();
+                // This sits outside the try above, so a failed lease attempt still waits for the
+                // next time instead of retrying at once.
+                try
+                {
+                    next = DelayUntilNextTime();
+                }
+                catch (Exception ex)
+                {
+                    // A second failure in a row ends this trigger; thrown from the thread it would
+                    // end the whole process.
+                    Log.ErrorException(string.Empty, ex);
+                    return;
+                }
             }
         }
 
@@ -125,8 +135,7 @@ namespace WelteLio.Scheduler
             {
                 Log.ErrorException(string.Empty, ex);
 
-                // One retry after a logged failure; a second failure escapes and ends Run on this
-                // thread.
+                // One retry after a logged failure; a second failure is thrown to Run, which ends.
                 return Schedule.DelayUntilNextTime();
             }
         }
