@@ -98,11 +98,15 @@ namespace JalneBex.Storage.DataServicesUtils
 			// uniqueness.
 			if (result == null) return null;
 			var enumerator = result.GetEnumerator();
-			if (!enumerator.MoveNext()) return null;
-			var returnValue = enumerator.Current;
-			if (enumerator.MoveNext())
-				throw new InvalidOperationException(Text.query_returned_more_than_entity);
-			return returnValue;
+			// Disposing the enumerator closes the query's reader or response on every path.
+			using (enumerator as IDisposable)
+			{
+				if (!enumerator.MoveNext()) return null;
+				var returnValue = enumerator.Current;
+				if (enumerator.MoveNext())
+					throw new InvalidOperationException(Text.query_returned_more_than_entity);
+				return returnValue;
+			}
 		}
 
 		// Make the expression in form: entity => entity.Key1 == value1 && entity.Key2 == value2 
