@@ -35,9 +35,13 @@ namespace WelteLio.Storage
             {
                 FetchBlobAttributes(blobStream);
             }
-            catch
+            catch (StorageClientException e)
             {
-                // Any failure, network or permission errors included, is reported as not existing.
+                // Only a missing blob or container is reported as not existing; network or
+                // permission errors are thrown.
+                if (!BlobStorageProvider.IsResourceNotFoundError(e.ErrorCode))
+                    throw;
+
                 return false;
             }
 
