@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Castle.MicroKernel.Context;
 using Castle.MicroKernel.Lifestyle;
 
@@ -25,7 +26,9 @@ namespace WelteLio.Extensions.Messaging.CastleWindsor
             return instance;
         }
 
-        bool _evicting = false;
+        // Per thread, as the instances are: an eviction on one thread leaves the release calls of
+        // the others ordinary.
+        readonly ThreadLocal<bool> _evicting = new ThreadLocal<bool>();
 
         /// <summary>
         /// Returns false outside an eviction so the container's ordinary release calls leave the
@@ -33,7 +36,7 @@ namespace WelteLio.Extensions.Messaging.CastleWindsor
         /// </summary>
         public override bool Release(object instance)
         {
-            return _evicting ? base.Release(instance) : false;
+            return _evicting.Value ? base.Release(instance) : false;
         }
 
         internal void Evict(object instance)
@@ -50,14 +53,14 @@ namespace WelteLio.Extensions.Messaging.CastleWindsor
             public EvictionScope(MessagingLifecycleManager owner)
             {
                 _owner = owner;
-                _owner._evicting = true;
+                _owner._evicting.Value = true;
             }
             public void Dispose()
             {
                 // Dropping the store entry makes the next resolve on this thread build a fresh
                 // instance.
                 MessagingLifecycleResolvedObjectsStore.TryRemove(_owner);
-                _owner._evicting = false;
+                _owner._evicting.Value = false;
             }
         }
 
