@@ -122,6 +122,7 @@ namespace WelteLio.Messaging.Core
         protected void Receive(object state)
         {
             MessageHandlerContext context = null;
+            var signalled = false;
 
             try
             {
@@ -139,6 +140,7 @@ namespace WelteLio.Messaging.Core
                     // Signalled before processing so Run can peek again while this message is
                     // handled.
                     ReceiveProcessedEvent.Set();
+                    signalled = true;
 
                     if (ValidateDequeueCount(context))
                     {
@@ -155,9 +157,11 @@ namespace WelteLio.Messaging.Core
                 try
                 {
                     // A failure while reading may still leave a context with a high dequeue count,
-                    // so the count is checked here to move such a message out. Any error from that
-                    // check is swallowed so the original exception is still logged.
-                    ValidateDequeueCount(context);
+                    // so the count is checked here to move such a message out; a received message
+                    // was checked already. Any error from that check is swallowed so the original
+                    // exception is still logged.
+                    if (!signalled)
+                        ValidateDequeueCount(context);
                     Log.ErrorException(string.Format(Text.in_the_queue_0, QueueName), e);
                 }
                 catch
@@ -167,8 +171,13 @@ namespace WelteLio.Messaging.Core
             }
 
             // Reached only on an empty read or an exception; a received message returns earlier.
-            DelayNextPeek = true;
-            ReceiveProcessedEvent.Set();
+            // One that failed after it was received has signalled Run already: neither the event
+            // nor the empty queue's back-off is set again for it.
+            if (!signalled)
+            {
+                DelayNextPeek = true;
+                ReceiveProcessedEvent.Set();
+            }
             ThrottleSemaphore.Release();
         }
 
