@@ -16,4 +16,4 @@ smtp=$!
 trap 'kill $service $smtp 2>/dev/null' EXIT
 sleep 2
 kill -0 $service $smtp  # both must be listening (their ports free)
-mono 016_WelteLioWorker/bin/Debug/net48/WelteLio.Worker.exe
+mono WelteLio.Worker/bin/Debug/net48/WelteLio.Worker.exe
