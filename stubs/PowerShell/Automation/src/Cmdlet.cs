@@ -1,5 +1,5 @@
 // Stand-in for PowerShell's System.Management.Automation, which does not run on Mono: the members the
-// cmdlets of 002 use. The host exe (stubs/PowerShell/Host) binds the parameters, answers
+// cmdlets of WelteLio.Backup.Cmdlets use. The host exe (stubs/PowerShell/Host) binds the parameters, answers
 // ShouldProcess and ShouldContinue (-WhatIf, -Confirm, prompts on standard input), calls
 // ProcessRecord and prints the errors the cmdlet writes.
 using System;
