@@ -21,8 +21,7 @@ namespace WelteLio.Extensions.Email.Persistence
 
             using (var stream = provider.GetBlobAndInflate(blobName))
             {
-                var email = LorrafenEmail.SafeDeserialize(stream, SerializationUtils.Provider);
-                return email;
+                return LorrafenEmail.SafeDeserialize(stream, SerializationUtils.Provider);
             }
         }
 
@@ -34,8 +33,7 @@ namespace WelteLio.Extensions.Email.Persistence
         {
             var attachmentBlobName = new DefaultEmailBlobName(emailId).GetAttachmentBlobName(attachmentId);
             var provider = StorageProvidersFactory.Factory.GetBlobStorageProvider(emailId);
-            var stream = provider.GetBlobAndInflate(attachmentBlobName);
-            return stream;
+            return provider.GetBlobAndInflate(attachmentBlobName);
         }
 
         /// <summary>
