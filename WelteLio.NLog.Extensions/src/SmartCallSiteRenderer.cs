@@ -64,9 +64,8 @@ namespace WelteLio.NLog.Extensions
         {
             var frame = GetUserStackFrame(logEvent);
 
-            var sb = builder;
             var method = frame.GetMethod();
-            sb.Append(method.DeclaringType.FullName).Append(".").Append(method.Name);
+            builder.Append(method.DeclaringType.FullName).Append(".").Append(method.Name);
         }
     }
 }
