@@ -15,9 +15,9 @@ namespace WelteLio.Installer {
             // A blank pattern would match no file, so it falls back to all files.
             if(String.IsNullOrWhiteSpace(mask)) { mask = "*"; }
 
-            var cat = new AggregateCatalog();
-            cat.Catalogs.Add(new DirectoryCatalog(AppDomain.CurrentDomain.BaseDirectory, mask));
-            var container = new CompositionContainer(cat);
+            var catalog = new AggregateCatalog();
+            catalog.Catalogs.Add(new DirectoryCatalog(AppDomain.CurrentDomain.BaseDirectory, mask));
+            var container = new CompositionContainer(catalog);
             // Composition fills Installers here with every export found.
             container.ComposeParts(this);
 
@@ -28,8 +28,8 @@ namespace WelteLio.Installer {
             if(this.Installers == null) { return; }
 
             // Plug-ins run in discovery order; one that throws stops the rest.
-            foreach(var item in Installers) {
-                item.Install();
+            foreach(var installer in Installers) {
+                installer.Install();
             }
 
         }
