@@ -188,31 +188,31 @@ namespace WelteLio.Email.Relay
         public void ConfigureQueuesFromFile(BusService busService, string sectionName)
         {
             // Returns null when the section is missing or is of another type.
-            var fc = EmailRelayFileConfiguration.GetSection(sectionName);
+            var fileConfiguration = EmailRelayFileConfiguration.GetSection(sectionName);
 
-            if (fc == null)
+            if (fileConfiguration == null)
                 throw new QueueException(string.Format(Resources.Text.config_section_0_not_found, sectionName));
 
             string errorQueueName = null;
             // A blank or whitespace error queue name is treated as none.
-            if (!string.IsNullOrWhiteSpace(fc.ErrorQueue))
-                errorQueueName = fc.ErrorQueue;
+            if (!string.IsNullOrWhiteSpace(fileConfiguration.ErrorQueue))
+                errorQueueName = fileConfiguration.ErrorQueue;
 
             // Each schedule element is required in the section, so these reads assume all three
             // are present.
-            ImmediateQueueSchedule = fc.ImmediateQueueSchedule.CreateSchedule();
-            LazyQueueSchedule = fc.LazyQueueSchedule.CreateSchedule();
-            VeryLazyQueueSchedule = fc.VeryLazyQueueSchedule.CreateSchedule();
+            ImmediateQueueSchedule = fileConfiguration.ImmediateQueueSchedule.CreateSchedule();
+            LazyQueueSchedule = fileConfiguration.LazyQueueSchedule.CreateSchedule();
+            VeryLazyQueueSchedule = fileConfiguration.VeryLazyQueueSchedule.CreateSchedule();
 
             // Every value here replaces what was set in code, including the defaults for
             // attributes left out of the file.
-            MaximumOperationalDequeueCount = fc.MaximumOperationalDequeueCount;
+            MaximumOperationalDequeueCount = fileConfiguration.MaximumOperationalDequeueCount;
 
-            ImmediateQueueConcurrencyThrottle = fc.ImmediateQueueConcurrencyThrottle;
-            LazyQueueConcurrencyThrottle = fc.LazyQueueConcurrencyThrottle;
-            VeryLazyQueueConcurrencyThrottle = fc.VeryLazyQueueConcurrencyThrottle;
+            ImmediateQueueConcurrencyThrottle = fileConfiguration.ImmediateQueueConcurrencyThrottle;
+            LazyQueueConcurrencyThrottle = fileConfiguration.LazyQueueConcurrencyThrottle;
+            VeryLazyQueueConcurrencyThrottle = fileConfiguration.VeryLazyQueueConcurrencyThrottle;
 
-            MessageInvisibleTime = fc.MessageInvisibleTime;
+            MessageInvisibleTime = fileConfiguration.MessageInvisibleTime;
 
             ConfigureQueues(busService, errorQueueName);
         }
