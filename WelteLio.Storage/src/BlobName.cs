@@ -73,7 +73,7 @@ namespace WelteLio.Storage
 
         private class NameProcessor
         {
-            private const string Delimeter = "/";
+            private const string Delimiter = "/";
 
             private PropertyInfo[] Properties { get; set; }
 
@@ -98,7 +98,7 @@ namespace WelteLio.Storage
 
                 foreach (var property in Properties)
                 {
-                    builder.Append(Delimeter).Append(MakeValue(property.GetValue(instance, null)));
+                    builder.Append(Delimiter).Append(MakeValue(property.GetValue(instance, null)));
                 }
 
                 // The container is lower-cased as well, using the current culture, so string parts
@@ -114,7 +114,7 @@ namespace WelteLio.Storage
                 {
                     var property = Properties[i];
 
-                    if (i > 0) builder.Append(Delimeter);
+                    if (i > 0) builder.Append(Delimiter);
                     builder.Append(MakeValue(property.GetValue(instance, null)));
                 }
 
@@ -128,7 +128,7 @@ namespace WelteLio.Storage
 
                 // Empty segments are dropped. An empty part value, or one containing "/", changes
                 // the count, and parsing then fails.
-                var parts = value.Split(new[] { Delimeter }, StringSplitOptions.RemoveEmptyEntries);
+                var parts = value.Split(new[] { Delimiter }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (parts.Length != (Properties.Length + 1))
                     throw new ArgumentException(Resources.Text.wrong_number_of_items, "value");

@@ -177,9 +177,9 @@ namespace WelteLio.Storage
             var blobs = BlobClient.ListBlobsWithPrefix(path, new BlobRequestOptions { UseFlatBlobListing = true}).GetEnumerator();
 
             var baseAddress = BlobClient.BaseUri.ToString();
-            var ix = baseAddress.Length;
+            var nameStart = baseAddress.Length;
             if (!baseAddress.EndsWith("/"))
-                ix++;
+                nameStart++;
 
             while (true)
             {
@@ -200,7 +200,7 @@ namespace WelteLio.Storage
                 if (filter != null && filter((CloudBlob)blobs.Current) == false)
                     continue;
 
-                yield return blobs.Current.Uri.ToString().Substring(ix);
+                yield return blobs.Current.Uri.ToString().Substring(nameStart);
             }
         }
 
@@ -472,13 +472,13 @@ namespace WelteLio.Storage
         public static string ExtractBlobName(CloudBlob blob)
         {
             var baseAddress = blob.ServiceClient.BaseUri.ToString();
-            var ix = baseAddress.Length;
+            var nameStart = baseAddress.Length;
             // This uses the same offset rule as FlatBlobList, so both return names in the same
             // "container/blob" form.
             if (!baseAddress.EndsWith("/"))
-                ix++;
+                nameStart++;
             
-            return blob.Attributes.Uri.ToString().Substring(ix);
+            return blob.Attributes.Uri.ToString().Substring(nameStart);
         }
     }
 }

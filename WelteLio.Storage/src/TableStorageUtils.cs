@@ -90,14 +90,14 @@ namespace WelteLio.Storage
                 return false;
             }
 
-            var r = new Random();
+            var random = new Random();
             // The delay grows as 2^n - 1. For n = 0 it is 0, so the first retry waits only
             // DefaultMinBackoff. For n = 2 the wait is DefaultMinBackoff + 3 × (0.8 to 1.2 ×
             // DefaultClientBackoff), capped at DefaultMaxBackoff.
             double delta = Math.Pow(2.0, currentRetryCount) - 1.0d;
-            var num = (int) ((delta) * r.Next((int) (RetryPolicies.DefaultClientBackoff.TotalMilliseconds * 0.8), (int) (RetryPolicies.DefaultClientBackoff.TotalMilliseconds * 1.2)));
-            var num2 = (int) Math.Min(RetryPolicies.DefaultMinBackoff.TotalMilliseconds + num, RetryPolicies.DefaultMaxBackoff.TotalMilliseconds);
-            retryInterval = TimeSpan.FromMilliseconds(num2);
+            var increment = (int) (delta * random.Next((int) (RetryPolicies.DefaultClientBackoff.TotalMilliseconds * 0.8), (int) (RetryPolicies.DefaultClientBackoff.TotalMilliseconds * 1.2)));
+            var intervalMilliseconds = (int) Math.Min(RetryPolicies.DefaultMinBackoff.TotalMilliseconds + increment, RetryPolicies.DefaultMaxBackoff.TotalMilliseconds);
+            retryInterval = TimeSpan.FromMilliseconds(intervalMilliseconds);
             return true;
         }
 
