@@ -42,9 +42,9 @@ namespace WelteLio.Scheduler
         /// </summary>
         public void Stop()
         {
-            foreach (var schedule in Triggers)
+            foreach (var trigger in Triggers)
             {
-                schedule.Stop = true;
+                trigger.Stop = true;
             }
 
             foreach (var thread in _workerThreads)
