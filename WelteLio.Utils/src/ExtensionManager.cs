@@ -29,11 +29,11 @@ namespace WelteLio.Utils
             CompositionContainer = new CompositionContainer(aggregateCatalog);
         }
 
-        public static void ComposePartsFor(this object o)
+        public static void ComposePartsFor(this object instance)
         {
             try
             {
-                AttributedModelServices.ComposeParts(CompositionContainer, o);
+                AttributedModelServices.ComposeParts(CompositionContainer, instance);
             }
             catch (CompositionException ex)
             {

@@ -71,10 +71,10 @@ namespace WelteLio.Utils.Serialization
                 var member = originalList[i];
                 if (member.MemberType != MemberTypes.Property)
                     continue;
-                var pi = (PropertyInfo)member;
-                if (pi.PropertyType != typeof(string) && pi.PropertyType.IsImplementingInterface(typeof(IEnumerable)))
+                var property = (PropertyInfo)member;
+                if (property.PropertyType != typeof(string) && property.PropertyType.IsImplementingInterface(typeof(IEnumerable)))
                     continue;
-                if (pi.GetIndexParameters().Length > 0 || pi.GetSetMethod(true) == null)
+                if (property.GetIndexParameters().Length > 0 || property.GetSetMethod(true) == null)
                     originalList.RemoveAt(i);
             }
         }
