@@ -7,7 +7,6 @@ using System.Text;
 using WelteLio.Email.EmailMessage;
 using WelteLio.Email.QueueMessaging;
 using WelteLio.Email.Resources;
-using xEmailMessage = WelteLio.Email.EmailMessage;
 namespace WelteLio.Email
 {
 	/// <summary>
@@ -16,8 +15,8 @@ namespace WelteLio.Email
 	/// </summary>
 	public interface IMailMessageComposer
 	{
-		System.Net.Mail.MailMessage Compose( xEmailMessage.LorrafenEmail email );
-		bool Validate( xEmailMessage.LorrafenEmail email );
+		MailMessage Compose( LorrafenEmail email );
+		bool Validate( LorrafenEmail email );
 	}
 	public class MailMessageComposer : IMailMessageComposer
 	{
@@ -64,13 +63,13 @@ namespace WelteLio.Email
 		/// Composes and disposes a throwaway message; any exception, including a null email or a
 		/// missing sender, counts as invalid rather than propagating.
 		/// </summary>
-		public virtual bool Validate( xEmailMessage.LorrafenEmail email )
+		public virtual bool Validate( LorrafenEmail email )
 		{
 			try
 			{
-				using ( MailMessage match = ComposeImpl( email ) )
+				using ( MailMessage message = ComposeImpl( email ) )
 				{
-					return match != null;
+					return message != null;
 				}
 			}
 			catch
@@ -78,7 +77,7 @@ namespace WelteLio.Email
 				return false;
 			}
 		}
-		public virtual System.Net.Mail.MailMessage Compose( xEmailMessage.LorrafenEmail email )
+		public virtual MailMessage Compose( LorrafenEmail email )
 		{
 			try
 			{
@@ -100,7 +99,7 @@ namespace WelteLio.Email
 		/// Order matters: the From check runs first, and the body must produce at least one view or
 		/// the message is rejected. The message is disposable and owned by the caller.
 		/// </summary>
-		protected virtual System.Net.Mail.MailMessage ComposeImpl( xEmailMessage.LorrafenEmail email )
+		protected virtual MailMessage ComposeImpl( LorrafenEmail email )
 		{
 			if ( email == null )
 			{
@@ -155,7 +154,7 @@ namespace WelteLio.Email
 				throw new LorrafenEmailException( Text.no_recipients );
 			}
 		}
-		protected virtual void AddAddresses( List<xEmailMessage.LorrafenEmailAddress> source, MailAddressCollection target )
+		protected virtual void AddAddresses( List<LorrafenEmailAddress> source, MailAddressCollection target )
 		{
 			// Null entries are skipped, but a null list would throw here.
 			foreach ( var item in source.Where( item => item != null ) )
@@ -184,7 +183,7 @@ namespace WelteLio.Email
 				throw new LorrafenEmailException( Text.message_is_empty );
 			}
 		}
-		protected virtual void TryAddTextBody( string textBody, IList<xEmailMessage.LorrafenEmailInlineAttachment> attachments, MailMessage mailMessage )
+		protected virtual void TryAddTextBody( string textBody, IList<LorrafenEmailInlineAttachment> attachments, MailMessage mailMessage )
 		{
 			if ( string.IsNullOrWhiteSpace( textBody ) )
 			{
@@ -196,7 +195,7 @@ namespace WelteLio.Email
 			textView.TransferEncoding = this.TextTransferEncoding;
 			mailMessage.AlternateViews.Add( textView );
 		}
-		protected virtual void TryAddHtmlBody( xEmailMessage.LorrafenEmailHtmlText htmlBody, MailMessage mailMessage )
+		protected virtual void TryAddHtmlBody( LorrafenEmailHtmlText htmlBody, MailMessage mailMessage )
 		{
 			if ( htmlBody == null || string.IsNullOrWhiteSpace( htmlBody.Text ) )
 			{
@@ -209,7 +208,7 @@ namespace WelteLio.Email
 			// alternative part.
 			TryAddHtmlInlineAttachments( htmlBody, htmlView );
 		}
-		protected virtual string TryMatchContentIdToLinkedResources( string input, IList<xEmailMessage.LorrafenEmailInlineAttachment> attachments )
+		protected virtual string TryMatchContentIdToLinkedResources( string input, IList<LorrafenEmailInlineAttachment> attachments )
 		{
 			if ( !this.TryMatchLinkedContentIds || attachments == null || attachments.Count == 0 )
 			{
@@ -218,15 +217,15 @@ namespace WelteLio.Email
 			// Placeholders are zero-based by attachment order: "[.cid:0.]" becomes "cid:" plus the
 			// first attachment's ContentId.
 			var builder = new StringBuilder( input, (int) ( input.Length * 1.1 ) );
-			int indexer = 0;
+			int index = 0;
 			foreach ( var attachment in attachments )
 			{
 				// allow to refer to content id by attachment index (instead of more complex content linking with cid:<id>)
-				builder.Replace( string.Concat( "[.cid:", indexer++, ".]" ), "cid:" + attachment.ContentId );
+				builder.Replace( string.Concat( "[.cid:", index++, ".]" ), "cid:" + attachment.ContentId );
 			}
 			return builder.ToString();
 		}
-		protected virtual void TryAddHtmlInlineAttachments( xEmailMessage.LorrafenEmailHtmlText htmlBody, AlternateView htmlView )
+		protected virtual void TryAddHtmlInlineAttachments( LorrafenEmailHtmlText htmlBody, AlternateView htmlView )
 		{
 			foreach ( var inline in htmlBody.Attachments )
 			{
@@ -241,7 +240,7 @@ namespace WelteLio.Email
 				htmlView.LinkedResources.Add( inlineResource );
 			}
 		}
-		protected virtual void TryAddAttachments( IEnumerable<xEmailMessage.LorrafenEmailAttachment> attachments, MailMessage mailMessage )
+		protected virtual void TryAddAttachments( IEnumerable<LorrafenEmailAttachment> attachments, MailMessage mailMessage )
 		{
 			// A null attachment list throws here; callers must pass an empty list.
 			foreach ( var attachment in attachments )

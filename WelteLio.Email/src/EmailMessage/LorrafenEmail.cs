@@ -97,9 +97,9 @@ namespace WelteLio.Email.EmailMessage
 				HtmlBody.Dispose();
 				HtmlBody = null;
 			}
-			foreach (LorrafenEmailAttachment a in Attachments)
+			foreach (LorrafenEmailAttachment attachment in Attachments)
 			{
-				a.Dispose();
+				attachment.Dispose();
 			}
 			Attachments.Clear();
 			To.Clear();
@@ -139,14 +139,14 @@ namespace WelteLio.Email.EmailMessage
 		/// </summary>
 		public static string AddressCollectionToDisplayString(IEnumerable<LorrafenEmailAddress> collection)
 		{
-			var str = new StringBuilder(256);
-			foreach (var a in collection)
+			var builder = new StringBuilder(256);
+			foreach (var address in collection)
 			{
-				if (str.Length > 0)
-					str.Append("; ");
-				str.Append(String.IsNullOrWhiteSpace(a.DisplayName) ? a.Address : a.DisplayName);
+				if (builder.Length > 0)
+					builder.Append("; ");
+				builder.Append(String.IsNullOrWhiteSpace(address.DisplayName) ? address.Address : address.DisplayName);
 			}
-			return str.ToString();
+			return builder.ToString();
 		}
 
 		/// <summary>
@@ -158,9 +158,9 @@ namespace WelteLio.Email.EmailMessage
 			var result = provider.Deserialize<LorrafenEmail>(stream);
 			if (result != null && result.Attachments != null)
 			{
-				foreach (var att in result.Attachments)
+				foreach (var attachment in result.Attachments)
 				{
-					att.Email = result;
+					attachment.Email = result;
 				}
 			}
 			return result;

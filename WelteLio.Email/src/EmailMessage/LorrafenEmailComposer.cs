@@ -247,7 +247,7 @@ namespace WelteLio.Email.EmailMessage
 			return this;
 		}
 
-		public LorrafenEmailComposer Attachment(Stream stream, string displayFileName, string mimeType = ".x.detect-mime-type.x.")
+		public LorrafenEmailComposer Attachment(Stream stream, string displayFileName, string mimeType = LorrafenEmailAttachment.MimeAutoDetect)
 		{
 			// Links the attachment back to this email. SafeDeserialize restores the same link
 			// after loading.

@@ -15,14 +15,14 @@ namespace WelteLio.Email.EmailMessage
 		protected LorrafenEmailInlineAttachment()
 		{ }
 
-		public LorrafenEmailInlineAttachment(Stream stream, string displayFileName, string mimeType = ".x.detect-mime-type.x.")
+		public LorrafenEmailInlineAttachment(Stream stream, string displayFileName, string mimeType = LorrafenEmailAttachment.MimeAutoDetect)
 		{
 			DisplayFileName = displayFileName;
 			// ContentId starts as the file name, so two inline parts with one name share it.
 			// GenerateUniqueContentId gives each its own.
 			ContentId = displayFileName;
 			// This marker value means the type is detected from the name and stream.
-			MimeType = mimeType == ".x.detect-mime-type.x."
+			MimeType = mimeType == LorrafenEmailAttachment.MimeAutoDetect
 				? MimeUtils.GetContentType(displayFileName, stream)
 				: mimeType;
 			Data = stream.StreamToByteArray();

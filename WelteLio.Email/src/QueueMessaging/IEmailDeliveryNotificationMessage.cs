@@ -1,4 +1,4 @@
-using xEmailMessage = WelteLio.Email.EmailMessage;
+using WelteLio.Email.EmailMessage;
 using WelteLio.Messaging;
 
 namespace WelteLio.Email.QueueMessaging
@@ -8,6 +8,6 @@ namespace WelteLio.Email.QueueMessaging
 	/// </summary>
 	public interface IEmailDeliveryNotificationMessage : IMessage
 	{
-		void InjectEmailDetails( xEmailMessage.LorrafenEmail email );
+		void InjectEmailDetails( LorrafenEmail email );
 	}
 }

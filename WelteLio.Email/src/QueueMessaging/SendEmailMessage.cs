@@ -8,7 +8,7 @@ namespace WelteLio.Email.QueueMessaging
 	/// Carries only the email id. The email itself must already be in storage.
 	/// </summary>
 	[Serializable]
-	[QueueName("emailsimmediate")]
+	[QueueName(EmailRelayQueues.ImmediateQueue)]
 	public class SendEmailMessage : MessageBase
 	{
 		public LorrafenEmailId EmailId { get; set; }

@@ -4,7 +4,7 @@ using WelteLio.Utils;
 namespace WelteLio.Email.QueueMessaging
 {
 	[Serializable]
-	[WelteLio.Messaging.QueueName("emailslazy")]
+	[WelteLio.Messaging.QueueName(EmailRelayQueues.LazyQueue)]
 	public class SendLazyEmailMessage : SendEmailMessage
 	{
 		public DateTime NotEarlierThan { get; set; }

@@ -3,7 +3,7 @@ using System;
 namespace WelteLio.Email.QueueMessaging
 {
 	[Serializable]
-	[WelteLio.Messaging.QueueName("emailsverylazy")]
+	[WelteLio.Messaging.QueueName(EmailRelayQueues.VeryLazyQueue)]
 	public class SendVeryLazyEmailMessage : SendEmailMessage
 	{
 		public DateTime NotEarlierThan { get; set; }
