@@ -140,7 +140,7 @@ namespace WelteLio.Email.Relay
         /// </summary>
         public void ConfigureQueues(BusService busService, string errorQueue = null)
         {
-            busService.AddAzureQueue("emailsimmediate", (q, t) =>
+            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.ImmediateQueue, (q, t) =>
                                                         {
                                                             q.ErrorQueueName = errorQueue;
                                                             q.QueueSchedule = ImmediateQueueSchedule;
@@ -157,7 +157,7 @@ namespace WelteLio.Email.Relay
                                                             // retries come back sooner.
                                                             t.MessageInvisibleTime = TimeSpan.FromMilliseconds(MessageInvisibleTime.TotalMilliseconds/2);
                                                         });
-            busService.AddAzureQueue("emailslazy", (q, t) =>
+            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.LazyQueue, (q, t) =>
                                                    {
                                                        q.ErrorQueueName = errorQueue;
                                                        q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
@@ -166,7 +166,7 @@ namespace WelteLio.Email.Relay
                                                        q.QueueSchedule = LazyQueueSchedule;
                                                        t.MessageInvisibleTime = MessageInvisibleTime;
                                                    });
-            busService.AddAzureQueue("emailsverylazy", (q, t) =>
+            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.VeryLazyQueue, (q, t) =>
                                                        {
                                                            q.ErrorQueueName = errorQueue;
                                                            q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
