@@ -68,7 +68,7 @@ namespace WelteLio.Messaging
 
 		public BusService ConfigureQueuesFromFile()
 		{
-			return ConfigureQueuesFromFile("lorrafenBusService");
+			return ConfigureQueuesFromFile(BusServiceConfiguration.DefaultSectionName);
 		}
 
 		public BusService AddQueue<TTransport>(string queueName, Func<TTransport> createTransport, Action<QueueService> with) where TTransport : IQueueTransport

@@ -9,8 +9,8 @@ namespace WelteLio.Messaging.Config
     public Type[] AllKeys
     { get { return ObjectArrayToTypeArray(BaseGetAllKeys()); } }
 
-    public MessageEndpointConfigurationElement this[Type entityType]
-    { get { return (MessageEndpointConfigurationElement) BaseGet(entityType); } }
+    public MessageEndpointConfigurationElement this[Type message]
+    { get { return (MessageEndpointConfigurationElement) BaseGet(message); } }
 
     /// <summary>
     /// Duplicate message types in configuration raise an error instead of one entry quietly
@@ -45,12 +45,12 @@ namespace WelteLio.Messaging.Config
     /// <summary>
     /// Removes any existing mapping first, so Add cannot throw for a duplicate.
     /// </summary>
-    public MessageEndpointConfigurationCollection AddOrReplace(Type entityType, string entitySetName)
+    public MessageEndpointConfigurationCollection AddOrReplace(Type message, string endpoint)
     {
-      if (BaseGet(entityType) != null)
-        BaseRemove(entityType);
+      if (BaseGet(message) != null)
+        BaseRemove(message);
 
-      return Add(entityType, entitySetName);
+      return Add(message, endpoint);
     }
 
     public MessageEndpointConfigurationCollection Clear()
@@ -59,9 +59,9 @@ namespace WelteLio.Messaging.Config
       return this;
     }
 
-    public MessageEndpointConfigurationCollection Remove(Type entityType)
+    public MessageEndpointConfigurationCollection Remove(Type message)
     {
-      BaseRemove(entityType);
+      BaseRemove(message);
       return this;
     }
 

@@ -121,30 +121,30 @@ namespace WelteLio.Messaging.Config
         /// </summary>
         private ILorrafenSchedule CreateSchedule()
         {
-            ILorrafenScheduleConfiguration sheduleConfiguration = null;
+            ILorrafenScheduleConfiguration scheduleConfiguration = null;
             if (RegularQueueSchedule != null && RegularQueueSchedule.ElementInformation.IsPresent)
-                sheduleConfiguration = RegularQueueSchedule;
+                scheduleConfiguration = RegularQueueSchedule;
 
             if (HourlyQueueSchedule != null && HourlyQueueSchedule.ElementInformation.IsPresent)
             {
-                if (sheduleConfiguration != null)
+                if (scheduleConfiguration != null)
                     throw new QueueException(string.Format(Text.more_than_one_shcedule_defined_for_0, QueueName));
 
-                sheduleConfiguration = HourlyQueueSchedule;
+                scheduleConfiguration = HourlyQueueSchedule;
             }
 
             if (DailyQueueSchedule != null && DailyQueueSchedule.ElementInformation.IsPresent)
             {
-                if (sheduleConfiguration != null)
+                if (scheduleConfiguration != null)
                     throw new QueueException(string.Format(Text.more_than_one_shcedule_defined_for_0, QueueName));
 
-                sheduleConfiguration = DailyQueueSchedule;
+                scheduleConfiguration = DailyQueueSchedule;
             }
 
-            if (sheduleConfiguration == null)
+            if (scheduleConfiguration == null)
                 throw new QueueException(string.Format(Text.no_shcedule_defined_for_0, QueueName));
 
-            return sheduleConfiguration.CreateSchedule();
+            return scheduleConfiguration.CreateSchedule();
         }
     }
 }

@@ -191,9 +191,9 @@ namespace WelteLio.Messaging.Core
 
         protected virtual void OnMessageReceived()
         {
-            var onMsgRecvSchedule = QueueSchedule as IQueueSchedule;
+            var queueSchedule = QueueSchedule as IQueueSchedule;
 
-            if (onMsgRecvSchedule != null) onMsgRecvSchedule.OnMessageReceived();
+            if (queueSchedule != null) queueSchedule.OnMessageReceived();
         }
 
         protected virtual void DelayNextPeekWhenThereIsNoMessage()
@@ -299,14 +299,14 @@ namespace WelteLio.Messaging.Core
                     Log.ErrorException(string.Format("Message {0} won't be processed again", transportMessage.ToVerboseString()), e);
                     try
                     {
-                        var handleException = body as ICleanAfterExceptionMessage;
-                        if (handleException != null)
-                            handleException.CleanAfterException(dontBotherAgainException);
+                        var cleanAfterExceptionMessage = body as ICleanAfterExceptionMessage;
+                        if (cleanAfterExceptionMessage != null)
+                            cleanAfterExceptionMessage.CleanAfterException(dontBotherAgainException);
 
                     }
-                    catch (Exception e2)
+                    catch (Exception cleanupException)
                     {
-                        Log.ErrorException(string.Format("Failed to clean after previos exception for message {0}", transportMessage.ToVerboseString()), e2);
+                        Log.ErrorException(string.Format("Failed to clean after previos exception for message {0}", transportMessage.ToVerboseString()), cleanupException);
                     }
                     // Runs even when cleanup throws, so the message is never retried.
                     Transport.DeleteMessage(context);

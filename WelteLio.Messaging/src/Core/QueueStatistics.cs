@@ -21,18 +21,18 @@ namespace WelteLio.Messaging.Core
             // Sliding average over 10 samples. The second argument is ticks per millisecond, so
             // raw stopwatch ticks become milliseconds.
             ProcessingTimeCalculator = new SlidingAvgTimerCalculator(10, Stopwatch.Frequency / 1000);
-            MessageRatePerHour = PerformanceCountersInstaller.CreateInstance("# rate messages per hour", queueName);
-            TotalMessageRatePerHour = PerformanceCountersInstaller.CreateTotalInstance("# rate messages per hour");
-            AvgProcessingTime = PerformanceCountersInstaller.CreateInstance("message avg. processing time (milliseconds)", queueName);
-            TotalAvgProcessingTime = PerformanceCountersInstaller.CreateTotalInstance("message avg. processing time (milliseconds)");
-            QueueReads = PerformanceCountersInstaller.CreateInstance("# queue reads", queueName);
-            TotalQueueReads = PerformanceCountersInstaller.CreateTotalInstance("# queue reads");
-            ProcessedMessages = PerformanceCountersInstaller.CreateInstance("# processed messages", queueName);
-            TotalProcessedMessages = PerformanceCountersInstaller.CreateTotalInstance("# processed messages");
-            SkippedMessages = PerformanceCountersInstaller.CreateInstance("# skipped messages", queueName);
-            TotalSkippedMessages = PerformanceCountersInstaller.CreateTotalInstance("# skipped messages");
-            FailedMessages = PerformanceCountersInstaller.CreateInstance("# failed messages", queueName);
-            TotalFailedMessages = PerformanceCountersInstaller.CreateTotalInstance("# failed messages");
+            MessageRatePerHour = PerformanceCountersInstaller.CreateInstance(PerformanceCountersInstaller.MessageRatePerHour, queueName);
+            TotalMessageRatePerHour = PerformanceCountersInstaller.CreateTotalInstance(PerformanceCountersInstaller.MessageRatePerHour);
+            AvgProcessingTime = PerformanceCountersInstaller.CreateInstance(PerformanceCountersInstaller.AvgProcessingTime, queueName);
+            TotalAvgProcessingTime = PerformanceCountersInstaller.CreateTotalInstance(PerformanceCountersInstaller.AvgProcessingTime);
+            QueueReads = PerformanceCountersInstaller.CreateInstance(PerformanceCountersInstaller.QueueReads, queueName);
+            TotalQueueReads = PerformanceCountersInstaller.CreateTotalInstance(PerformanceCountersInstaller.QueueReads);
+            ProcessedMessages = PerformanceCountersInstaller.CreateInstance(PerformanceCountersInstaller.ProcessedMessages, queueName);
+            TotalProcessedMessages = PerformanceCountersInstaller.CreateTotalInstance(PerformanceCountersInstaller.ProcessedMessages);
+            SkippedMessages = PerformanceCountersInstaller.CreateInstance(PerformanceCountersInstaller.SkippedMessages, queueName);
+            TotalSkippedMessages = PerformanceCountersInstaller.CreateTotalInstance(PerformanceCountersInstaller.SkippedMessages);
+            FailedMessages = PerformanceCountersInstaller.CreateInstance(PerformanceCountersInstaller.FailedMessages, queueName);
+            TotalFailedMessages = PerformanceCountersInstaller.CreateTotalInstance(PerformanceCountersInstaller.FailedMessages);
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace WelteLio.Messaging.Providers
       var isCompressed = IsCompressed(messageBytes);
 
       // Skips the marker byte; -1 is passed as the length argument.
-      using (var initial = StreamUtils.ByteArrayToStream(messageBytes, 1, -1))
+      using (var initial = StreamUtils.ByteArrayToStream(messageBytes, CompressionPrefixLength, -1))
       {
         if (isCompressed)
         {
@@ -127,7 +127,7 @@ namespace WelteLio.Messaging.Providers
     /// Throws on an empty byte array; only the signature byte counts as compressed, any other first
     /// byte as plain.
     /// </summary>
-    protected static bool IsCompressed(byte[] d)
-    { return d[0] == CompressedSignature; }
+    protected static bool IsCompressed(byte[] bytes)
+    { return bytes[0] == CompressedSignature; }
   }
 }

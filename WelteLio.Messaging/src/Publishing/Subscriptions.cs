@@ -15,18 +15,18 @@ namespace WelteLio.Messaging.Publishing
     {
         public static readonly Subscriptions Current = new Subscriptions();
 
-        private ConcurrentDictionary<Type, ConcurrentDictionary<string, bool>> _subscribedEnpoints = new ConcurrentDictionary<Type, ConcurrentDictionary<string, bool>>();  
+        private ConcurrentDictionary<Type, ConcurrentDictionary<string, bool>> _subscribedEndpoints = new ConcurrentDictionary<Type, ConcurrentDictionary<string, bool>>();  
 
         public void Add(Type messageType, string endpoint)
         {
-            _subscribedEnpoints.GetOrAdd(messageType, t => new ConcurrentDictionary<string, bool>())[endpoint] = true;
+            _subscribedEndpoints.GetOrAdd(messageType, t => new ConcurrentDictionary<string, bool>())[endpoint] = true;
         }
 
         public void Remove(Type messageType, string endpoint)
         {
             ConcurrentDictionary<string, bool> endpoints;
             bool removed;
-            if (_subscribedEnpoints.TryGetValue(messageType, out endpoints))
+            if (_subscribedEndpoints.TryGetValue(messageType, out endpoints))
                 endpoints.TryRemove(endpoint, out removed);
         }
 
@@ -35,7 +35,7 @@ namespace WelteLio.Messaging.Publishing
         /// </summary>
         public IEnumerable<string> GetEndpoints(string publisherEndpoint)
         {
-            return _subscribedEnpoints
+            return _subscribedEndpoints
                 .Where(s => QueueEndpointResolver.ResolveEndpoint(s.Key) == publisherEndpoint)
                 .SelectMany(s => s.Value.Keys).Distinct().ToList();
         }
