@@ -61,8 +61,8 @@ namespace JalneBex.Utils.AutoMapping
             // calls stay applied because it starts from the current map.
             var map = InitialTypeInfo.CreatePropertyDictionary();
 
-            foreach (var x in InitialPropertyMap.Values.Where(x => !ignore(x.PropertyInfo)))
-                map.Add(x.QueryParameterName, x);
+            foreach (var property in InitialPropertyMap.Values.Where(x => !ignore(x.PropertyInfo)))
+                map.Add(property.QueryParameterName, property);
 
             InitialPropertyMap = map;
 
@@ -73,8 +73,8 @@ namespace JalneBex.Utils.AutoMapping
         {
             var map = InitialTypeInfo.CreatePropertyDictionary();
 
-            foreach (var x in InitialPropertyMap.Values.Where(x => x.PropertyInfo.DeclaringType != typeof(TIgnore)))
-                map.Add(x.QueryParameterName, x);
+            foreach (var property in InitialPropertyMap.Values.Where(x => x.PropertyInfo.DeclaringType != typeof(TIgnore)))
+                map.Add(property.QueryParameterName, property);
 
             InitialPropertyMap = map;
 
@@ -115,8 +115,8 @@ namespace JalneBex.Utils.AutoMapping
 
             ParsedPropertyBase property;
 
-            foreach (var x in resolver.ResolvedPropertyNames)
-                if(targetMap.TryGetValue(x.Key, out property))
+            foreach (var resolved in resolver.ResolvedPropertyNames)
+                if(targetMap.TryGetValue(resolved.Key, out property))
                 {
                     // With SkipCollections set, collection properties are never assigned, even
                     // when a matching name resolves.
@@ -125,7 +125,7 @@ namespace JalneBex.Utils.AutoMapping
 
                     try
                     {
-                        property.SetValue(targetInstance, x.Value);
+                        property.SetValue(targetInstance, resolved.Value);
                     }
                     catch(Exception)
                     {

@@ -19,8 +19,8 @@ namespace JalneBex.Utils.Globalization
             
             builder.Append("<r>\n");
 
-            foreach(var x in data)
-                builder.Append("<i c=\"").Append(HttpUtility.UrlEncode(x.Key)).Append("\">").Append(HttpUtility.UrlEncode(x.Value)).Append("</i>\n");
+            foreach(var entry in data)
+                builder.Append("<i c=\"").Append(HttpUtility.UrlEncode(entry.Key)).Append("\">").Append(HttpUtility.UrlEncode(entry.Value)).Append("</i>\n");
 
             builder.Append("</r>");
 

@@ -32,9 +32,9 @@ namespace JalneBex.Utils.Globalization
                 return new GlobalText(new TextDictionary());
 
             // Parsers are tried in order; the first non-null result wins.
-            foreach(var x in Parsers)
+            foreach(var parser in Parsers)
             {
-                var result = x.Deserialize(text);
+                var result = parser.Deserialize(text);
 
                 if(result != null)
                     return new GlobalText(result);
@@ -53,9 +53,9 @@ namespace JalneBex.Utils.Globalization
             if(SmartSerialization && parsedText.Count == 1 && parsedText.TryGetValue("", out zeroEntryValue))
                 return zeroEntryValue;
 
-            foreach(var x in Parsers)
+            foreach(var parser in Parsers)
             {
-                var result = x.Serialize(contentType, parsedText);
+                var result = parser.Serialize(contentType, parsedText);
 
                 if(result != null)
                     return result;

@@ -24,14 +24,14 @@ namespace JalneBex.Utils.AutoMapping.Helpers
             if(value != null) return value;
             // With no attribute on the member and no default registered, the indexer throws
             // KeyNotFoundException.
-            return (T)(object)_attributes[typeof (T)];
+            return (T)_attributes[typeof (T)];
         }
 
         public T Get<T>(Type info) where T : Attribute
         {
             var value = GetAttribute<T>(info);
             if (value != null) return value;
-            return (T)(object)_attributes[typeof(T)];
+            return (T)_attributes[typeof(T)];
         }
         
         public static T GetAttribute<T>(PropertyInfo info) where T : Attribute

@@ -65,20 +65,20 @@ namespace JalneBex.Utils.AutoMapping.Helpers
             if(collection == null)
                 return null;
 
-            foreach(var x in collection)
+            foreach(var item in collection)
             {
                 // Each item becomes its own name=value pair, for example Ids of 1 and 2 gives
                 // Ids=1&Ids=2.
                 if(builder.Length > 0)
                     builder.Append("&");
 
-                var val = Configuration.ConvertToStringHelper(x);
+                var itemText = Configuration.ConvertToStringHelper(item);
                 var encoder = Configuration.StringEncoder;
 
                 if(encoder != null)
-                    builder.Append(QueryParameterName).Append("=").Append(encode ? encoder.Encode(val) : val);
+                    builder.Append(QueryParameterName).Append("=").Append(encode ? encoder.Encode(itemText) : itemText);
                 else
-                    builder.Append(QueryParameterName).Append("=").Append(val);
+                    builder.Append(QueryParameterName).Append("=").Append(itemText);
             }
 
             return builder.ToString();
@@ -139,7 +139,7 @@ namespace JalneBex.Utils.AutoMapping.Helpers
         protected object SetCollectionValue(object value, object collection)
         {
             var collectionType = ExtractInstantiableCollectionType();
-            var addMethod = (MethodInfo)null;
+            MethodInfo addMethod = null;
             var isArray = collectionType.IsArray;
 
             if(collection == null)
@@ -157,26 +157,26 @@ namespace JalneBex.Utils.AutoMapping.Helpers
                 addMethod = collection.GetType().GetMethod("Add");
 
             var index = 0;
-            var coll = value as string;
+            var text = value as string;
 
-            if(coll != null)
+            if(text != null)
             {
                 var encoder = Configuration.StringEncoder;
 
                 // A comma-separated string is split only for non-string items; a string collection
                 // receives the whole text as one item.
                 if(UndelyingCollectionType != typeof(string))
-                    foreach(var x in coll.Split(','))
+                    foreach(var item in text.Split(','))
                     {
                         if(encoder != null)
-                            addMethod.Invoke(collection, isArray ? new[] { Converter(encoder.Decode(x)), index++ } : new[] { Converter(encoder.Decode(x)) });
+                            addMethod.Invoke(collection, isArray ? new[] { Converter(encoder.Decode(item)), index++ } : new[] { Converter(encoder.Decode(item)) });
                         else
-                            addMethod.Invoke(collection, isArray ? new[] { Converter(x), index++ } : new[] { Converter(x) });
+                            addMethod.Invoke(collection, isArray ? new[] { Converter(item), index++ } : new[] { Converter(item) });
                     }
                 else if(encoder != null)
-                    addMethod.Invoke(collection, isArray ? new[] { Converter(encoder.Decode(coll)), 0 } : new[] { Converter(encoder.Decode(coll)) });
+                    addMethod.Invoke(collection, isArray ? new[] { Converter(encoder.Decode(text)), 0 } : new[] { Converter(encoder.Decode(text)) });
                 else
-                    addMethod.Invoke(collection, isArray ? new [] { Converter(coll), 0 } : new[] { Converter(coll) });
+                    addMethod.Invoke(collection, isArray ? new [] { Converter(text), 0 } : new[] { Converter(text) });
             }
             else
             {
@@ -186,9 +186,9 @@ namespace JalneBex.Utils.AutoMapping.Helpers
                 {
                     var encoder = Configuration.StringEncoder;
 
-                    foreach(var x in enumerable)
+                    foreach(var item in enumerable)
                     {
-                        var str = x as string;
+                        var str = item as string;
 
                         if(str != null)
                         {
@@ -198,7 +198,7 @@ namespace JalneBex.Utils.AutoMapping.Helpers
                                 addMethod.Invoke(collection, isArray ? new[] { Converter(str), index++ } : new[] { Converter(str) });
                         }
                         else
-                            addMethod.Invoke(collection, isArray ? new[] { Converter(x), index++ } : new[] { Converter(x) });
+                            addMethod.Invoke(collection, isArray ? new[] { Converter(item), index++ } : new[] { Converter(item) });
                     }
                 }
             }
