@@ -74,7 +74,7 @@ namespace JalneBex.Storage
         {
             // The binding key is the context type alone, so a second call with another connection
             // string still returns the context bound first.
-            return CurrentObjectBinding.GetObject(typeof(T), () => InitislizeContext<T>(connectionString, true)) as T;
+            return CurrentObjectBinding.GetObject(typeof(T), () => InitializeContext<T>(connectionString, true)) as T;
         }
 
         public T CreateContext<T>(Guid partitionKey) where T : class
@@ -99,7 +99,7 @@ namespace JalneBex.Storage
 
         public T CreateContext<T>(string connectionString) where T : class
         {
-            return InitislizeContext<T>(connectionString, false);
+            return InitializeContext<T>(connectionString, false);
         }
 
         public static object UnbindCurrentContext(Type type)
@@ -114,7 +114,7 @@ namespace JalneBex.Storage
             return new DefaultPartitionProxy(storageConnection.PartitionApplicationName, storageConnection.PartitionMapConnection);
         }
 
-        private T InitislizeContext<T>(string connectionString, bool unbindOnDispose) where T : class
+        private T InitializeContext<T>(string connectionString, bool unbindOnDispose) where T : class
         {
             // The result is null when the creator returns an object that is not a T.
             var context = InstanceCreator(typeof(T), connectionString) as T;

@@ -35,7 +35,7 @@ namespace JalneBex.Storage.DataServicesUtils
 		public static object Find(Type entityType, IQueryable source, params object[] keyValues)
 		{
 			// use cached expression
-			var key = EntityCache.FetchOrCreateItem(entityType, () => GetIntityInfo(entityType));
+			var key = EntityCache.FetchOrCreateItem(entityType, () => GetEntityInfo(entityType));
 			// Reached when a type has no DataServiceKey, no [Key] property and no "<Name>Id"
 			// property.
 			if (key.KeyProperties == null) throw new ArgumentException(string.Format(Text.no_key_defined_on_entity, entityType.FullName));
@@ -43,7 +43,7 @@ namespace JalneBex.Storage.DataServicesUtils
 			return ExecuteGetUniqueExpression(key.WhereMethod, source, MakeGetUniqueWhereExpression(entityType, key.KeyProperties, keyValues));
 		}
 
-		private static EntityKeyInfo GetIntityInfo(Type entityType)
+		private static EntityKeyInfo GetEntityInfo(Type entityType)
 		{
 			return new EntityKeyInfo
 			{

@@ -11,9 +11,9 @@ namespace JalneBex.Storage.Repository
     /// </summary>
     public class ContextPropertyGenerator
     {
-        public ContextPropertyGenerator(Type repsositoryType, string contextType, CodeTypeDeclaration proxyClass)
+        public ContextPropertyGenerator(Type repositoryType, string contextType, CodeTypeDeclaration proxyClass)
         {
-            InterfaceType = repsositoryType;
+            InterfaceType = repositoryType;
             ContextType = contextType;
             ProxyClass = proxyClass;
         }

@@ -81,7 +81,7 @@ namespace JalneBex.Storage.Repository
         {
             // The "only" marker keeps this cache key apart from the "both" form, since the two
             // produce different generated shapes for the same interface.
-            return Cache.FetchOrCreateItem(RepositoryType.FullName + "&only&" + context.GetType().FullName, GenerateOnlyRepsository);
+            return Cache.FetchOrCreateItem(RepositoryType.FullName + "&only&" + context.GetType().FullName, GenerateOnlyRepository);
         }
 
         public CachedType Generate()
@@ -103,7 +103,7 @@ namespace JalneBex.Storage.Repository
         private static readonly SynchronizedCache<string, CachedType> Cache
             = new SynchronizedCache<string, CachedType>();
 
-        private CachedType GenerateOnlyRepsository()
+        private CachedType GenerateOnlyRepository()
         {
             var compileHelper = new CompileHelper(RepositoryType.Namespace);
             var repositoryTypeInfo = GenerateStandaloneRepositoryType(compileHelper, Prefix + "repo" + RepositoryType.Name);

@@ -14,9 +14,9 @@ namespace JalneBex.Storage.Repository
 		/// contextType must be the full type name, because GenerateProperty compares it with
 		/// Type.FullName.
 		/// </summary>
-		public RepositoryPropertyGenerator(Type repsositoryType, string contextType, CodeTypeDeclaration proxyClass)
+		public RepositoryPropertyGenerator(Type repositoryType, string contextType, CodeTypeDeclaration proxyClass)
 		{
-			InterfaceType = repsositoryType;
+			InterfaceType = repositoryType;
 			ContextType = contextType;
 			ProxyClass = proxyClass;
 		}

@@ -125,9 +125,9 @@ namespace JalneBex.Storage.StorageConfiguration
 		private static Type[] ObjectArrayToTypeArray(object[] objectArray)
 		{
 			// For three keys this gives a Type[3] holding the same Type objects in the same order.
-			var ret = new Type[objectArray.Length];
-			objectArray.CopyTo(ret, 0);
-			return ret;
+			var result = new Type[objectArray.Length];
+			objectArray.CopyTo(result, 0);
+			return result;
 		}
 	}
 }
