@@ -144,14 +144,14 @@ namespace WelteLio.Backup
 
             using(var sourceStream = blob.OpenRead())
             {
-                foreach(var pr in pageRanges)
+                foreach(var pageRange in pageRanges)
                 {
                     const int bufferSize = 64 * 1024;
                     // EndOffset is inclusive, hence the +1. Example: 0..511 gives 512 bytes. The
                     // cast assumes each range is smaller than 2 GB.
-                    var blockLength = (int) (pr.EndOffset + 1 - pr.StartOffset);
+                    var blockLength = (int) (pageRange.EndOffset + 1 - pageRange.StartOffset);
 
-                    sourceStream.CopyRangeTo(pr.StartOffset, blockLength, destinationStream, bufferSize);
+                    sourceStream.CopyRangeTo(pageRange.StartOffset, blockLength, destinationStream, bufferSize);
                 }
             }
 

@@ -40,17 +40,17 @@ namespace WelteLio.Backup
 
         private static string MakeRestoreBlobNamePrefix(string baseContainer, string originalContainerName)
         {
-            var p = baseContainer;
-            if (p.EndsWith("/"))
-                p += originalContainerName;
+            var prefix = baseContainer;
+            if (prefix.EndsWith("/"))
+                prefix += originalContainerName;
             else
-                p = p + "/" + originalContainerName;
+                prefix = prefix + "/" + originalContainerName;
 
             // The trailing slash keeps container "ab" from also matching blobs of container "abc".
-            if(!p.EndsWith("/"))
-                p += "/";
+            if(!prefix.EndsWith("/"))
+                prefix += "/";
 
-            return p;
+            return prefix;
         }
     }
 }

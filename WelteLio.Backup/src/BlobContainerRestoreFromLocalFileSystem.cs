@@ -23,9 +23,9 @@ namespace WelteLio.Backup
     {
       var containerFolder = Path.Combine(baseFolder, originalContainer);
       var blobMetaFiles = Directory.EnumerateFiles(containerFolder, "*.$--", SearchOption.AllDirectories);
-      var pops = new ParallelOptions {MaxDegreeOfParallelism = maxDegreeOfParallelism};
+      var options = new ParallelOptions {MaxDegreeOfParallelism = maxDegreeOfParallelism};
       // Blobs are restored in parallel, with maxDegreeOfParallelism workers at most.
-      Parallel.ForEach(blobMetaFiles, pops, RestoreBlob);
+      Parallel.ForEach(blobMetaFiles, options, RestoreBlob);
     }
 
     public static void RestoreBlob(string metaFileName)

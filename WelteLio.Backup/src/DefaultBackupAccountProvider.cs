@@ -57,9 +57,9 @@ namespace WelteLio.Backup
 
             try
             {
-                var sa = DefaultRoleEnvironmentProvider.Default.GetConfigurationSettingValue(BackupAccountConfigirationKey);
+                var connectionString = DefaultRoleEnvironmentProvider.Default.GetConfigurationSettingValue(BackupAccountConfigirationKey);
 
-                return string.IsNullOrWhiteSpace(sa) ? AzureStorageAccountFactory.Create() : CloudStorageAccount.Parse(sa);
+                return string.IsNullOrWhiteSpace(connectionString) ? AzureStorageAccountFactory.Create() : CloudStorageAccount.Parse(connectionString);
             }
             catch
             {

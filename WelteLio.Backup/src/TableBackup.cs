@@ -93,9 +93,9 @@ namespace WelteLio.Backup
                 if (maxDegreeOfParallelism < 1)
                     maxDegreeOfParallelism = 1;
 
-                var pr = new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism };
+                var options = new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism };
 
-                Parallel.ForEach(ranges, pr, BackupTableRange);
+                Parallel.ForEach(ranges, options, BackupTableRange);
             }
             catch (Exception e)
             {

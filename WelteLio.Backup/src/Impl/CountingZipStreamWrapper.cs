@@ -39,11 +39,11 @@ namespace WelteLio.Backup.Impl
         {
         }
 
-        public CountingZipStreamWrapper(Stream innerStream, long flushAfterEach, Func<Stream, long> aproxLength)
+        public CountingZipStreamWrapper(Stream innerStream, long flushAfterEach, Func<Stream, long> approxLength)
         {
             InnerStream = innerStream;
             FlushAfterEachBytes = flushAfterEach;
-            ApproxLength = aproxLength;
+            ApproxLength = approxLength;
             CurrentCompressionRatio = 1.0;
             CanFlush = true;
         }

@@ -61,7 +61,7 @@ namespace WelteLio.Backup.Impl
             // Written after the content, so an existing sidecar means the download finished.
             using(var metaFile = new FileStream(contentFileName + MetaFileExtension, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                var metaJSon = new FileBackupBlobInfo
+                var blobInfo = new FileBackupBlobInfo
                 {
                     Marker = MetaFileExtension,
                     BlobName = BlobStorageProvider.ExtractBlobName(blob),
@@ -78,10 +78,10 @@ namespace WelteLio.Backup.Impl
                 // shape.
                 if (pageRanges != null)
                 {
-                    metaJSon.PageRanges = new SerializablePageRange[pageRanges.Length];
+                    blobInfo.PageRanges = new SerializablePageRange[pageRanges.Length];
                     for (int i = 0; i < pageRanges.Length; ++i)
                     {
-                        metaJSon.PageRanges[i] = new SerializablePageRange
+                        blobInfo.PageRanges[i] = new SerializablePageRange
                                            {
                                                StartOffset = pageRanges[i].StartOffset,
                                                EndOffset = pageRanges[i].EndOffset
@@ -89,7 +89,7 @@ namespace WelteLio.Backup.Impl
                     }
                 }
 
-                using(var stream = SerializationUtils.Serialize(metaJSon))
+                using(var stream = SerializationUtils.Serialize(blobInfo))
                 {
                     stream.CopyTo(metaFile);
                 }

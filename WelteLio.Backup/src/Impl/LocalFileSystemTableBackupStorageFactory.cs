@@ -136,8 +136,8 @@ namespace WelteLio.Backup.Impl
         while ((signature = FileReader.ReadInt32()) == NextBlockSignature)
         {
           int dataLength = FileReader.ReadInt32();
-          int rdatalength = FileReader.ReadInt32();
-          if (dataLength != ~rdatalength)
+          int invertedDataLength = FileReader.ReadInt32();
+          if (dataLength != ~invertedDataLength)
             throw new InvalidDataException(string.Format(Text.restore_file_corrut, FileName));
           yield return new MemoryStream(FileReader.ReadBytes(dataLength));
         }

@@ -9,7 +9,7 @@ namespace WelteLio.Backup.Impl
 {
   public class SharpZipLibBuffer : IBuffer
   {
-    private const long ComressionBufferSize = 65536;
+    private const long CompressionBufferSize = 65536;
     private MemoryStream _buffer;
     private CountingZipStreamWrapper _zipStream;
 
@@ -38,8 +38,8 @@ namespace WelteLio.Backup.Impl
       }
       // IsStreamOwner is false so that closing the zip stream flushes it but leaves _buffer open
       // for GetFinalData.
-      _zipStream = new CountingZipStreamWrapper(new DeflaterOutputStream(_buffer, new Deflater(Deflater.BEST_COMPRESSION), (int)ComressionBufferSize) {IsStreamOwner = false},
-                                                (int) Math.Min(ComressionBufferSize, MaxBlockSize / 2),
+      _zipStream = new CountingZipStreamWrapper(new DeflaterOutputStream(_buffer, new Deflater(Deflater.BEST_COMPRESSION), (int)CompressionBufferSize) {IsStreamOwner = false},
+                                                (int) Math.Min(CompressionBufferSize, MaxBlockSize / 2),
                                                 x => _buffer.Length);
       return new ZipStreamCleaner(this);
     }

@@ -112,10 +112,10 @@ namespace WelteLio.Backup.Impl
                 {
                     var blobName = getBlobName(blobIndex);
 
-                    var containter = DefaultBackupAccountProvider.Default.GetStorageAccount().CreateCloudBlobClient().GetContainerReference(blobName.ContainerName);
-                    BlobStorageProvider.CreateContainer(containter, TimeSpan.FromHours(2));
+                    var container = DefaultBackupAccountProvider.Default.GetStorageAccount().CreateCloudBlobClient().GetContainerReference(blobName.ContainerName);
+                    BlobStorageProvider.CreateContainer(container, TimeSpan.FromHours(2));
                     
-                    var backupBlob = containter.GetBlockBlobReference(blobName.Name);
+                    var backupBlob = container.GetBlockBlobReference(blobName.Name);
                     var blob = new Blob(state, MaxBlocksInBlobs);
                     var blockList = new List<string>();
 

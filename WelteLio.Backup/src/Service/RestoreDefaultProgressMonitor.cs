@@ -83,7 +83,7 @@ namespace WelteLio.Backup.Service
         {
             try
             {
-                var successfull = new List<string>();
+                var failedTasks = new List<string>();
                 var failures = new List<string>();
                 var incomplete = false;
 
@@ -95,7 +95,7 @@ namespace WelteLio.Backup.Service
                 {
                     if(entity.Successful ?? false) continue;
 
-                    successfull.Add(entity.Name);
+                    failedTasks.Add(entity.Name);
 
                     if(!entity.Successful.HasValue)
                     {
@@ -115,10 +115,10 @@ namespace WelteLio.Backup.Service
                 // records at all, both lists are empty and the result is Success.
                 return new MonitoringResults(incomplete
                                                  ? MonitoringResults.Result.Incomplete
-                                                 : (successfull.Count == 0
+                                                 : (failedTasks.Count == 0
                                                         ? MonitoringResults.Result.Success
                                                         : MonitoringResults.Result.Failed), 
-                                             successfull, 
+                                             failedTasks, 
                                              failures);
             }
             catch(Exception e)

@@ -28,7 +28,7 @@ namespace WelteLio.Backup.Service
         public static RestoreProgressRecord Create(string restoreId, int jobIndex, DateTime initiated,
                                                    string containerName, string name)
         {
-            var res = new RestoreProgressRecord
+            var record = new RestoreProgressRecord
             {
                 ProgressContext = CreateContext(),
                 Entity = new RestoreProgressRecordEntity(restoreId, NewJobId(initiated, jobIndex))
@@ -39,10 +39,10 @@ namespace WelteLio.Backup.Service
                                 }
             };
 
-            res.ProgressContext.RestoreProgressRecords.Add(res.Entity);
-            res.ProgressContext.SaveChanges();
+            record.ProgressContext.RestoreProgressRecords.Add(record.Entity);
+            record.ProgressContext.SaveChanges();
 
-            return res;
+            return record;
         }
 
         public static void CreateTablesIfNotExist()
@@ -52,21 +52,21 @@ namespace WelteLio.Backup.Service
 
         public static RestoreProgressRecord Get(string restoreId, string jobId)
         {
-            var res = new RestoreProgressRecord
+            var record = new RestoreProgressRecord
             {
                 ProgressContext = CreateContext()
             };
 
             // A missing row is only logged. Entity stays null and every later update method
             // returns false.
-            res.Entity = res.ProgressContext.RestoreProgressRecords.Find(restoreId, jobId);
+            record.Entity = record.ProgressContext.RestoreProgressRecords.Find(restoreId, jobId);
 
-            if(res.Entity == null)
+            if(record.Entity == null)
             {
                 Log.Warn(Resources.Text.restore_progress_record_not_found, restoreId, jobId);
             }
 
-            return res;
+            return record;
         }
 
         /// <summary>

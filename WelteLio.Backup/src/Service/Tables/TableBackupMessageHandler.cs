@@ -21,13 +21,13 @@ namespace WelteLio.Backup.Service.Tables
 
             try
             {
-                TableBackupJob td = message.JobDescription;
+                TableBackupJob job = message.JobDescription;
 
                 progressRecord = BackupProgressRecord.Get(message.BackupId, message.JobId);
 
                 progressRecord.Started();
 
-                CreateBackupObject(message).Backup(td.Ranges, td.MaxDegreeOfParallelism);
+                CreateBackupObject(message).Backup(job.Ranges, job.MaxDegreeOfParallelism);
 
                 progressRecord.Succeeded();
             }
@@ -49,11 +49,11 @@ namespace WelteLio.Backup.Service.Tables
 
         private static TableBackup CreateBackupObject(TableBackupMessage message)
         {
-            TableBackupJob td = message.JobDescription;
+            TableBackupJob job = message.JobDescription;
 
             var blobNameBuilder = new TableBackupBlobNameProvider(message.BackupContainerName, DefaultNames.XmlTableBackupCategory);
 
-            var backup = new TableBackup(blobNameBuilder, td.TableName, GetFilter(message)) { MaxBlocksInBlobs = td.MaxBlocksInBlobs, MaxBlockSize = td.MaxBlockSize };
+            var backup = new TableBackup(blobNameBuilder, job.TableName, GetFilter(message)) { MaxBlocksInBlobs = job.MaxBlocksInBlobs, MaxBlockSize = job.MaxBlockSize };
 
             return backup;
         }
