@@ -73,7 +73,7 @@ namespace WelteLio.Backup.Service.Tables.Config
         {
             get
             {
-                var res = new List<ITableBackupTableConfiguration>();
+                var result = new List<ITableBackupTableConfiguration>();
 
                 var allTables = GetAllTables();
 
@@ -82,18 +82,18 @@ namespace WelteLio.Backup.Service.Tables.Config
                 var serviceTables = allTables.Where(table => !Exclude.AllKeys.Any(pattern =>
                     Regex.Match(table, pattern).Success));
 
-                foreach (var t in serviceTables)
+                foreach (var table in serviceTables)
                 {
                     // Include patterns are tried in config order and the first match wins, so put
                     // more specific patterns before broad ones.
-                    foreach (var p in Include.AllKeys)
+                    foreach (var pattern in Include.AllKeys)
                     {
-                        var tableConfigElem = Include[p];
-                        if (Regex.Match(t, p).Success)
+                        var tableConfigElem = Include[pattern];
+                        if (Regex.Match(table, pattern).Success)
                         {
-                            res.Add(new TableBackupTableConfiguration()
+                            result.Add(new TableBackupTableConfiguration()
                             {
-                                Table = t,
+                                Table = table,
                                 MaxBlocksInBlobs = tableConfigElem.MaxBlocksInBlobs,
                                 MaxBlockSize = tableConfigElem.MaxBlockSize,
                                 Ranges = tableConfigElem.Ranges,
@@ -108,7 +108,7 @@ namespace WelteLio.Backup.Service.Tables.Config
                     }
                 }
 
-                return res;
+                return result;
             }
         }
 
