@@ -73,9 +73,9 @@ namespace WelteLio.Backup
 
             WriterFactory = writerFactory ?? new AzureTableBackupStorageFactory();
 
-            MaxBlocksInBlobs = 100;
+            MaxBlocksInBlobs = Blob.DefaultMaxBlocksInBlobs;
             // 95% of 4 MB: 4,194,304 × 0.95 = 3,984,588.
-            MaxBlockSize = 3984588;
+            MaxBlockSize = Block.DefaultMaxBlockSize;
 
             BlobNameProvider = blobNameProvider;
             TableName = tableName;

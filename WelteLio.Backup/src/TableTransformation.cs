@@ -47,7 +47,7 @@ namespace WelteLio.Backup
                 throw new ArgumentNullException("entityFilter");
 
             // Approximate byte budget per batch, compared against the running entity size sum.
-            MaxBlockSize = 3984588;
+            MaxBlockSize = Block.DefaultMaxBlockSize;
             TableName = tableName;
             UpdateAction = updateAction;
             EntityFilter = entityFilter;

@@ -37,8 +37,8 @@ namespace WelteLio.Backup.Impl
         protected TableBackupBase(TableBackupBlobNameProvider blobNameProvider, string tableName, Func<ISimpleEntity, bool> entityFilter)
         {
             // Defaults: at most 100 blocks per blob, with each block capped at 3984588 bytes.
-            MaxBlocksInBlobs = 100;
-            MaxBlockSize = 3984588;
+            MaxBlocksInBlobs = Blob.DefaultMaxBlocksInBlobs;
+            MaxBlockSize = Block.DefaultMaxBlockSize;
 
             BlobNameProvider = blobNameProvider;
             TableName = tableName;

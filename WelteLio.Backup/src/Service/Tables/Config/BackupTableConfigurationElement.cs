@@ -28,7 +28,7 @@ namespace WelteLio.Backup.Service.Tables.Config
       set { this[TableProperty] = value; }
     }
 
-    [ConfigurationProperty(MaxBlocksInBlobsProperty, DefaultValue = 100, IsRequired = false)]
+    [ConfigurationProperty(MaxBlocksInBlobsProperty, DefaultValue = Blob.DefaultMaxBlocksInBlobs, IsRequired = false)]
     public int MaxBlocksInBlobs
     {
       get { return (int) this[MaxBlocksInBlobsProperty]; }

@@ -1,4 +1,5 @@
 using System.Configuration;
+using WelteLio.Backup.Impl;
 using WelteLio.Backup.Interfaces;
 
 namespace WelteLio.Backup.Service.Tables.Config
@@ -27,14 +28,14 @@ namespace WelteLio.Backup.Service.Tables.Config
             set { this[PatternProperty] = value; }
         }
 
-        [ConfigurationProperty(MaxBlocksInBlobsProperty, IsRequired = false, DefaultValue = 100)]
+        [ConfigurationProperty(MaxBlocksInBlobsProperty, IsRequired = false, DefaultValue = Blob.DefaultMaxBlocksInBlobs)]
         public int MaxBlocksInBlobs
         {
             get { return (int)this[MaxBlocksInBlobsProperty]; }
             set { this[MaxBlocksInBlobsProperty] = value; }
         }
 
-        [ConfigurationProperty(MaxBlockSizeProperty, IsRequired = false, DefaultValue = 3984588)]
+        [ConfigurationProperty(MaxBlockSizeProperty, IsRequired = false, DefaultValue = Block.DefaultMaxBlockSize)]
         public int MaxBlockSize
         {
             get { return (int)this[MaxBlockSizeProperty]; }

@@ -1,4 +1,5 @@
 using System.Configuration;
+using WelteLio.Backup.Impl;
 using WelteLio.Backup.Interfaces;
 
 namespace WelteLio.Backup.Service.Tables.Config
@@ -30,14 +31,14 @@ namespace WelteLio.Backup.Service.Tables.Config
         /// The defaults match the ones in the discovering include element; keep the two in step so
         /// both configuration styles behave the same.
         /// </summary>
-        [ConfigurationProperty(MaxBlocksInBlobsProperty, IsRequired = false, DefaultValue = 100)]
+        [ConfigurationProperty(MaxBlocksInBlobsProperty, IsRequired = false, DefaultValue = Blob.DefaultMaxBlocksInBlobs)]
         public int MaxBlocksInBlobs
         {
             get { return (int)this[MaxBlocksInBlobsProperty]; }
             set { this[MaxBlocksInBlobsProperty] = value; }
         }
 
-        [ConfigurationProperty(MaxBlockSizeProperty, IsRequired = false, DefaultValue = 3984588)]
+        [ConfigurationProperty(MaxBlockSizeProperty, IsRequired = false, DefaultValue = Block.DefaultMaxBlockSize)]
         public int MaxBlockSize
         {
             get { return (int)this[MaxBlockSizeProperty]; }
