@@ -138,8 +138,8 @@ namespace WelteLio.Backup.Service.Tables
         {
             var sb = new StringBuilder(512);
 
-            foreach (ITableRange r in ranges)
-                sb.Append(r).Append(";");
+            foreach (ITableRange range in ranges)
+                sb.Append(range).Append(";");
 
             return sb.ToString();
         }
