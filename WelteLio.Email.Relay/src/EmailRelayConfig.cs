@@ -140,40 +140,40 @@ namespace WelteLio.Email.Relay
         /// </summary>
         public void ConfigureQueues(BusService busService, string errorQueue = null)
         {
-            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.ImmediateQueue, (q, t) =>
+            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.ImmediateQueue, (queue, transport) =>
                                                         {
-                                                            q.ErrorQueueName = errorQueue;
-                                                            q.QueueSchedule = ImmediateQueueSchedule;
+                                                            queue.ErrorQueueName = errorQueue;
+                                                            queue.QueueSchedule = ImmediateQueueSchedule;
                                                             // One above the handler limit, so the handler sees
                                                             // the final attempt and can move or fail the message
                                                             // before the queue gives up, e.g. 3 gives 4.
-                                                            q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
-                                                            q.ConcurrentProcessingThrottle = ImmediateQueueConcurrencyThrottle;
+                                                            queue.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
+                                                            queue.ConcurrentProcessingThrottle = ImmediateQueueConcurrencyThrottle;
                                                             // Messages left over from a previous run are kept
                                                             // and not cleared on startup.
-                                                            q.PurgeOnStartup = false;
+                                                            queue.PurgeOnStartup = false;
                                                             // The immediate queue hides a message for half the
                                                             // configured time, e.g. 1 hour gives 30 minutes, so
                                                             // retries come back sooner.
-                                                            t.MessageInvisibleTime = TimeSpan.FromMilliseconds(MessageInvisibleTime.TotalMilliseconds/2);
+                                                            transport.MessageInvisibleTime = TimeSpan.FromMilliseconds(MessageInvisibleTime.TotalMilliseconds/2);
                                                         });
-            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.LazyQueue, (q, t) =>
+            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.LazyQueue, (queue, transport) =>
                                                    {
-                                                       q.ErrorQueueName = errorQueue;
-                                                       q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
-                                                       q.ConcurrentProcessingThrottle = LazyQueueConcurrencyThrottle;
-                                                       q.PurgeOnStartup = false;
-                                                       q.QueueSchedule = LazyQueueSchedule;
-                                                       t.MessageInvisibleTime = MessageInvisibleTime;
+                                                       queue.ErrorQueueName = errorQueue;
+                                                       queue.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
+                                                       queue.ConcurrentProcessingThrottle = LazyQueueConcurrencyThrottle;
+                                                       queue.PurgeOnStartup = false;
+                                                       queue.QueueSchedule = LazyQueueSchedule;
+                                                       transport.MessageInvisibleTime = MessageInvisibleTime;
                                                    });
-            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.VeryLazyQueue, (q, t) =>
+            busService.AddAzureQueue(QueueMessaging.EmailRelayQueues.VeryLazyQueue, (queue, transport) =>
                                                        {
-                                                           q.ErrorQueueName = errorQueue;
-                                                           q.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
-                                                           q.ConcurrentProcessingThrottle = VeryLazyQueueConcurrencyThrottle;
-                                                           q.PurgeOnStartup = false;
-                                                           q.QueueSchedule = VeryLazyQueueSchedule;
-                                                           t.MessageInvisibleTime = MessageInvisibleTime;
+                                                           queue.ErrorQueueName = errorQueue;
+                                                           queue.MaxDequeueCount = MaximumOperationalDequeueCount + 1;
+                                                           queue.ConcurrentProcessingThrottle = VeryLazyQueueConcurrencyThrottle;
+                                                           queue.PurgeOnStartup = false;
+                                                           queue.QueueSchedule = VeryLazyQueueSchedule;
+                                                           transport.MessageInvisibleTime = MessageInvisibleTime;
                                                        });
             // Registers every handler in this assembly, so all three message types are handled by
             // this bus.
