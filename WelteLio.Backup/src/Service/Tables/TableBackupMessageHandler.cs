@@ -53,9 +53,7 @@ namespace WelteLio.Backup.Service.Tables
 
             var blobNameBuilder = new TableBackupBlobNameProvider(message.BackupContainerName, DefaultNames.XmlTableBackupCategory);
 
-            var backup = new TableBackup(blobNameBuilder, job.TableName, GetFilter(message)) { MaxBlocksInBlobs = job.MaxBlocksInBlobs, MaxBlockSize = job.MaxBlockSize };
-
-            return backup;
+            return new TableBackup(blobNameBuilder, job.TableName, GetFilter(message)) { MaxBlocksInBlobs = job.MaxBlocksInBlobs, MaxBlockSize = job.MaxBlockSize };
         }
 
         /// <summary>
